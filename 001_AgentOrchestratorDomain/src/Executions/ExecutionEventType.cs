@@ -1,0 +1,45 @@
+namespace AgentOrchestrator.Domain.Executions;
+
+/// <summary>
+/// Values are explicit and new ones are appended at the end; never renumber existing members.
+/// </summary>
+public enum ExecutionEventType
+{
+    ExecutionStarted = 0,
+    WorkspaceCreated = 1,
+    AgentSessionStarted = 2,
+    FileRead = 3,
+    FileModified = 4,
+    CommandStarted = 5,
+    CommandCompleted = 6,
+    ModelRequest = 7,
+    ModelResponse = 8,
+    BuildStarted = 9,
+    BuildCompleted = 10,
+    TestStarted = 11,
+    TestCompleted = 12,
+    GitCommitCreated = 13,
+    PullRequestCreated = 14,
+    ExecutionCompleted = 15,
+    ExecutionFailed = 16,
+    ExecutionCancelled = 17,
+    ExecutionTimedOut = 18,
+    ProcessStarted = 19,
+    ProcessCompleted = 20,
+    StdoutReceived = 21,
+    StderrReceived = 22,
+    AgentMessageReceived = 23,
+    AgentProgressReported = 24,
+    WorkspaceDisposed = 25,
+    CleanupFailed = 26,
+    AgentSessionCompleted = 27,
+    ResourceAllocated = 28,
+    ResourceReleased = 29,
+    ResourceAllocationRecovered = 30,
+    ResourceLeaseLost = 31,
+    ResourceRoutingDecided = 32,
+    ExecutionRequeuedForRetry = 33,
+    AgentRoutingDecided = 34,
+    ExecutionDeadLettered = 35,
+    ExecutionRevivedFromDeadLetter = 36,
+}
