@@ -201,6 +201,26 @@ public sealed class AgentResource : Entity
     }
 
     /// <summary>
+    /// Creates a resource with a caller-assigned id, such as one rebuilt from a claim.
+    /// </summary>
+    public static AgentResource Register(
+        Guid id,
+        Guid organizationId,
+        Guid agentId,
+        string displayName,
+        AgentAccessMode accessMode,
+        string? model = null,
+        AgentExecutionMode? executionMode = null,
+        string? reasoningEffort = null)
+    {
+        if (id == Guid.Empty) throw new ArgumentException("AgentResource id is required.", nameof(id));
+
+        var resource = Create(organizationId, agentId, displayName, accessMode, model: model, executionMode: executionMode, reasoningEffort: reasoningEffort);
+        resource.Id = id;
+        return resource;
+    }
+
+    /// <summary>
     /// Set or clear the explicit model and execution mode for this resource. Empty/whitespace model
     /// clears the model (falls back to global/catalog defaults). Validates ExecutionMode.
     /// </summary>

@@ -113,6 +113,24 @@ public sealed class ResourceAllocation : Entity
     }
 
     /// <summary>
+    /// Creates an Active allocation with a caller-assigned id, such as one rebuilt from a claim.
+    /// </summary>
+    public static ResourceAllocation Register(
+        Guid id,
+        Guid organizationId,
+        Guid agentResourceId,
+        Guid executionId,
+        DateTimeOffset leaseExpiresAt,
+        Guid leaseToken)
+    {
+        if (id == Guid.Empty) throw new ArgumentException("Allocation id is required.", nameof(id));
+
+        var allocation = CreateActive(organizationId, agentResourceId, executionId, leaseExpiresAt, leaseToken: leaseToken);
+        allocation.Id = id;
+        return allocation;
+    }
+
+    /// <summary>
     /// Validity requires strict expiry: with LeaseExpiresAt equal to clockNow, the lease is already
     /// invalid.
     /// </summary>

@@ -143,6 +143,7 @@ public sealed partial class Execution : Entity
     public ExecutionResultSnapshot? ResultSnapshot { get; private set; }
     public DateTimeOffset? NextAttemptAt { get; private set; }
     public DateTimeOffset? DeadLetteredAt { get; private set; }
+    public bool IsDeadLettered => DeadLetteredAt is not null;
     /// <summary>
     /// Refers only to the most recent retry; each RequeueForRetry overwrites it.
     /// </summary>
@@ -169,6 +170,18 @@ public sealed partial class Execution : Entity
             ExecutionNodeId = executionNodeId,
             RequiredExecutionNodeId = requiredExecutionNodeId
         };
+    }
+
+    /// <summary>
+    /// Creates an execution with a caller-assigned id, such as one rebuilt from a claim.
+    /// </summary>
+    public static Execution Register(Guid id, Guid taskId, Guid? agentResourceId = null, Guid? executionNodeId = null)
+    {
+        if (id == Guid.Empty) throw new ArgumentException("Execution id is required.", nameof(id));
+
+        var execution = Create(taskId, agentResourceId, executionNodeId);
+        execution.Id = id;
+        return execution;
     }
 
     public Common.Result AssignAgentResource(Guid agentResourceId)

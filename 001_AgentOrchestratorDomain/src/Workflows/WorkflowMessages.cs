@@ -13,6 +13,7 @@ public enum WorkflowOutcome
     Failed = 1,
     Cancelled = 2,
     TimedOut = 3,
+    FailedRetryableWithBackoff = 4,
 }
 
 /// <summary>

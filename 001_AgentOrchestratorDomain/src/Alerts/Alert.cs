@@ -1,0 +1,7 @@
+using AgentOrchestrator.Domain.Common;
+
+namespace AgentOrchestrator.Domain.Alerts;
+
+public sealed class Alert : Entity
+{
+}

@@ -1,0 +1,3 @@
+namespace AgentOrchestrator.Domain.Executions;
+
+public sealed record ExecutionResultArtifacts(string? PullRequestUrl);

@@ -1,0 +1,7 @@
+using AgentOrchestrator.Domain.Common;
+
+namespace AgentOrchestrator.Domain.Identity;
+
+public sealed class User : Entity
+{
+}

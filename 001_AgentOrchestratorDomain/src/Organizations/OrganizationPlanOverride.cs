@@ -1,0 +1,7 @@
+using AgentOrchestrator.Domain.Common;
+
+namespace AgentOrchestrator.Domain.Organizations;
+
+public sealed class OrganizationPlanOverride : Entity
+{
+}
