@@ -10,6 +10,11 @@ public sealed record AgentResourceAvailabilitySnapshot(
     string? Reason = null)
 {
     /// <summary>
+    /// RateLimitedUntil is nullable, so consumers must handle a status that carries no reset time.
+    /// </summary>
+    public DateTimeOffset? RateLimitedUntil { get; init; }
+
+    /// <summary>
     /// Each factory stamps ObservedAt with the current UTC time, so a snapshot's age is measured
     /// from when it was created.
     /// </summary>

@@ -1,4 +1,3 @@
-using AgentOrchestrator.Application.Credentials;
 using AgentOrchestrator.Application.Observability;
 using AgentOrchestrator.Domain.Common;
 

@@ -13,15 +13,6 @@ public interface IAgentResourceAvailabilityProvider
         CancellationToken cancellationToken = default);
 }
 
-/// <summary>
-/// RateLimitedUntil is nullable, so consumers must handle a status that carries no reset time.
-/// </summary>
-public sealed record AgentResourceAvailabilitySnapshot
-{
-    public AgentResourceAvailabilityStatus Status { get; init; }
-    public DateTimeOffset? RateLimitedUntil { get; init; }
-}
-
 public enum AgentResourceAvailabilityStatus
 {
     /// <summary>

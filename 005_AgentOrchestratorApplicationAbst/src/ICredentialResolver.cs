@@ -13,20 +13,34 @@ public interface ICredentialResolver
 }
 
 /// <summary>
-/// Which of RawApiKey and OAuthToken is set depends on Kind; both are nullable, so callers must
-/// check Kind before reading either.
+/// Secret material reaches the agent only as environment variables. An unset Kind with no variables
+/// is host ambient: the agent runs on the host's own credentials. Disposing the material drops the
+/// variables it holds, so a key is kept no longer than its user needs it.
 /// </summary>
-public sealed record CredentialMaterial
+public sealed record CredentialMaterial : IDisposable
 {
-    public required CredentialKind Kind { get; init; }
-    public string? RawApiKey { get; init; }
+    private readonly Dictionary<string, string> _environmentVariables = new(StringComparer.Ordinal);
+
+    public CredentialKind Kind { get; init; }
 
     /// <summary>
-    /// Claude CLI OAuth token (subscription auth). Injected as
-    /// CLAUDE_CODE_OAUTH_TOKEN using a clear environment block plus a
-    /// filtered inherited environment — never the host's full one.
+    /// Never null. The given map is copied, so disposing clears only this material's own copy.
     /// </summary>
-    public string? OAuthToken { get; init; }
+    public IReadOnlyDictionary<string, string> EnvironmentVariables
+    {
+        get => _environmentVariables;
+        init => _environmentVariables = new Dictionary<string, string>(value, StringComparer.Ordinal);
+    }
+
+    /// <summary>No variables, so a CLI child inherits the parent environment.</summary>
+    public static CredentialMaterial HostAmbient() => new();
+
+    public static CredentialMaterial FromEnvironmentOverrides(
+        CredentialKind kind,
+        IReadOnlyDictionary<string, string> environmentVariables) =>
+        new() { Kind = kind, EnvironmentVariables = environmentVariables };
+
+    public void Dispose() => _environmentVariables.Clear();
 }
 
 public enum CredentialKind

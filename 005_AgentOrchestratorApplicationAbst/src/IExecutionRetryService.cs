@@ -1,5 +1,3 @@
-using AgentOrchestrator.Domain.Failures;
-
 namespace AgentOrchestrator.Application.Abstractions;
 
 /// <summary>

@@ -12,11 +12,3 @@ public interface IOrganizationProvisioningService
         string organizationName,
         CancellationToken cancellationToken = default);
 }
-
-public sealed record ProvisionedOrganization
-{
-    public Guid OrganizationId { get; init; }
-    public Guid MembershipId { get; init; }
-    public string Slug { get; init; } = null!;
-    public bool AlreadyProvisioned { get; init; }
-}

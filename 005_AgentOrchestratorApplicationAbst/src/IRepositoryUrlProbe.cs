@@ -1,5 +1,15 @@
 namespace AgentOrchestrator.Application.Abstractions;
 
+public interface IRepositoryUrlProbe
+{
+    /// <summary>
+    /// Checks a clone URL before a repository is registered.
+    /// </summary>
+    Task<RepositoryUrlProbeResult> ProbeAsync(
+        string cloneUrl,
+        CancellationToken cancellationToken = default);
+}
+
 /// <summary>
 /// Reason is a fixed word for Reachable and NotFound, and caller-supplied for Indeterminate.
 /// </summary>
@@ -16,7 +26,7 @@ public sealed record RepositoryUrlProbeResult(RepositoryUrlProbeOutcome Outcome,
 }
 
 /// <summary>
-/// Never contacts the repository and ignores the url and token, so callers always get
+/// Never contacts the repository and ignores the url, so callers always get
 /// Indeterminate.
 /// </summary>
 public sealed class NullRepositoryUrlProbe : IRepositoryUrlProbe

@@ -1,5 +1,15 @@
 namespace AgentOrchestrator.Application.Abstractions;
 
+public interface IResourceAllocationRecoveryService
+{
+    /// <summary>
+    /// Frees at most batchSize expired allocations per call.
+    /// </summary>
+    Task<ResourceAllocationRecoveryResult> RecoverExpiredAllocationsAsync(
+        int batchSize,
+        CancellationToken cancellationToken = default);
+}
+
 public sealed record RecoveredAllocationInfo(
     Guid AllocationId,
     Guid ExecutionId,

@@ -86,9 +86,9 @@ public sealed class InMemoryCredentialResolver : ICredentialResolver
 
         if (string.IsNullOrWhiteSpace(resource.CredentialReferenceId))
         {
-            // A CLI resource without a reference falls back to host-ambient credentials; every
+            // A Subscription resource without a reference falls back to host-ambient credentials; every
             // other access mode needs a reference.
-            if (resource.AccessMode == AgentAccessMode.Cli)
+            if (resource.AccessMode == AgentAccessMode.Subscription)
             {
                 return Result.Success(CredentialMaterial.HostAmbient());
             }

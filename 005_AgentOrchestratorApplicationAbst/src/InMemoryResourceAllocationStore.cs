@@ -272,7 +272,7 @@ public sealed class InMemoryResourceAllocationStore : IResourceAllocationStore
             var releaseResult = allocation.ReleaseWithToken(
                 leaseToken,
                 _clock(),
-                ResourceAllocationReleaseReason.ExecutionReleased,
+                ResourceAllocationReleaseReason.Normal,
                 releasedAt: null);
 
             if (releaseResult.IsFailure)
@@ -394,7 +394,7 @@ public sealed class InMemoryResourceAllocationStore : IResourceAllocationStore
             return false;
         }
 
-        if (allocation.Release(ResourceAllocationReleaseReason.LeaseExpired, now).IsFailure)
+        if (allocation.Release(ResourceAllocationReleaseReason.Expired, now).IsFailure)
         {
             return false;
         }

@@ -162,7 +162,7 @@ public sealed class InMemoryResourceAllocator : IResourceAllocator
                 resourceId,
                 executionId,
                 lease,
-                activatedAt: now);
+                allocatedAt: now);
 
             var acquired = await _store.TryAcquireAsync(allocation, cancellationToken).ConfigureAwait(false);
 

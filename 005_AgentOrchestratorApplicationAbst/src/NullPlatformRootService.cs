@@ -11,7 +11,7 @@ public sealed class NullPlatformRootService : IPlatformRootService
     /// </summary>
     public Task<bool> ReconcileAsync(
         Guid userId,
-        string verifiedEmail,
+        string? verifiedEmail,
         CancellationToken cancellationToken = default) =>
         Task.FromResult(false);
 

@@ -9,4 +9,8 @@ public sealed record ProvisionedOrganization(
     Guid OrganizationId,
     string OrganizationName,
     Guid MembershipId,
-    CreatedOrganizationApiKey ApiKey);
+    CreatedOrganizationApiKey ApiKey)
+{
+    public string Slug { get; init; } = null!;
+    public bool AlreadyProvisioned { get; init; }
+}

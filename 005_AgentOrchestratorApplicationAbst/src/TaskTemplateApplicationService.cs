@@ -267,9 +267,9 @@ public sealed class TaskTemplateApplicationService(
             template.RequestedAgentIds,
             template.RepositoryIds,
             template.PreferredAgentResourceId,
-            preferredRuntimeTaskProjectId: template.ProjectId,
-            templateId: template.Id,
-            templateVersion: template.Version);
+            projectId: template.ProjectId,
+            sourceTaskTemplateId: template.Id,
+            sourceTaskTemplateVersion: template.Version);
         if (added.IsFailure)
         {
             // A stale expectedDraftVersion or a rejected entry flag comes back from the draft

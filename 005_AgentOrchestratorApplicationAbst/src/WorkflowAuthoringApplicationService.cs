@@ -180,7 +180,7 @@ public sealed class WorkflowAuthoringApplicationService : IWorkflowAuthoringAppl
         // step of that kind holding one. The sequence is lazy and is enumerated inside the store
         // call.
         IEnumerable<Guid> directChildRevisionIds = workflow.Draft.Steps
-            .Where(step => step.TargetKind == WorkflowStepTargetKind.WorkflowStep)
+            .Where(step => step.TargetKind == WorkflowStepTargetKind.Workflow)
             .Select(step => step.ChildWorkflowRevisionId!.Value);
         // The closure is resolved from the stored revisions before the aggregate is asked to
         // publish, so the snapshot it captures holds each nested target as it was persisted. A
@@ -239,7 +239,7 @@ public sealed class WorkflowAuthoringApplicationService : IWorkflowAuthoringAppl
             return Result.Failure<WorkflowDraftStep>(DomainError.NotFound("WorkflowDraftStep", stepId));
         // Only Human Steps may be edited here. Any other kind fails as a conflict before the
         // aggregate is called.
-        if (existing.TargetKind != WorkflowStepTargetKind.HumanStep)
+        if (existing.TargetKind != WorkflowStepTargetKind.Human)
             return Result.Failure<WorkflowDraftStep>(DomainError.Conflict("That step is not a Human step."));
         // The fallbacks below read HumanKind, Prompt and ResponseWindow with Value. A Human Step
         // missing any of them is rejected first, so an omitted argument cannot dereference a null.
@@ -253,7 +253,7 @@ public sealed class WorkflowAuthoringApplicationService : IWorkflowAuthoringAppl
             stepId,
             isEntry: isEntry ?? existing.IsEntry,
             title: title ?? existing.Title,
-            kind: kind ?? existing.HumanKind.Value,
+            humanKind: kind ?? existing.HumanKind.Value,
             prompt: prompt ?? existing.Prompt,
             responseWindow: responseWindow ?? existing.ResponseWindow.Value,
             fieldsJson: existing.FieldsJson,

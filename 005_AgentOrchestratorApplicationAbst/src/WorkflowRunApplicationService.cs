@@ -1,7 +1,5 @@
 using AgentOrchestrator.Domain.Agents;
-using AgentOrchestrator.Domain.Agents.ExecutionRuntime;
 using AgentOrchestrator.Domain.Common;
-using AgentOrchestrator.Domain.Payments;
 using AgentOrchestrator.Domain.Workflows;
 
 namespace AgentOrchestrator.Application.Abstractions;
@@ -55,7 +53,7 @@ public sealed class WorkflowRunApplicationService(
         if (compliance.IsFailure)
             return Result.Failure<WorkflowRun>(compliance.Error);
 
-        // The run's own id serves as the root tree id, and the entry step is visit number 1.
+        // The run's own id serves as the root tree id, and a root run has depth 1.
         var run = WorkflowRun.Start(workflow.Id, revision.Id);
         var materialized = await WorkflowStepVisitMaterializer.MaterializeAsync(
             projectStore,
@@ -70,8 +68,8 @@ public sealed class WorkflowRunApplicationService(
             entryStep,
             run.Id,
             1,
-            rootTreeId: run.Id,
-            parentContext: null,
+            rootWorkflowRunId: run.Id,
+            inboundContext: null,
             rootInput: rootInput,
             continuation: null,
             cancellationToken).ConfigureAwait(false);

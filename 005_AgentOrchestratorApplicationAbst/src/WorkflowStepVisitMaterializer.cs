@@ -39,7 +39,7 @@ public static class WorkflowStepVisitMaterializer
         Guid workflowRunId,
         int workflowRunDepth,
         Guid rootWorkflowRunId,
-        WorkflowStepContext inboundContext,
+        WorkflowStepContext? inboundContext,
         CancellationToken cancellationToken)
         => MaterializeAsync(
             projectStore,
@@ -112,7 +112,7 @@ public static class WorkflowStepVisitMaterializer
         Guid workflowRunId,
         int workflowRunDepth,
         Guid rootWorkflowRunId,
-        WorkflowStepContext inboundContext,
+        WorkflowStepContext? inboundContext,
         string? rootInput,
         WorkflowContinuation? continuation,
         CancellationToken cancellationToken)
@@ -304,7 +304,7 @@ public static class WorkflowStepVisitMaterializer
         Guid projectId,
         WorkflowStep step,
         Guid workflowRunId,
-        WorkflowStepContext inboundContext,
+        WorkflowStepContext? inboundContext,
         string? rootInput)
     {
         try
@@ -345,7 +345,7 @@ public static class WorkflowStepVisitMaterializer
         Guid workflowRunId,
         int workflowRunDepth,
         Guid rootWorkflowRunId,
-        WorkflowStepContext inboundContext,
+        WorkflowStepContext? inboundContext,
         string? rootInput,
         CancellationToken cancellationToken)
     {
@@ -365,6 +365,11 @@ public static class WorkflowStepVisitMaterializer
         var revisionEntry = await workflowRunStore
             .GetRevisionEntryPointAsync(step.ChildWorkflowRevisionId!.Value, cancellationToken)
             .ConfigureAwait(false);
+        if (revisionEntry is null)
+        {
+            return Result.Failure<MaterializedStepVisit>(
+                DomainError.NotFound("WorkflowRevision", step.ChildWorkflowRevisionId.Value));
+        }
 
         WorkflowRun childRun;
 
@@ -383,8 +388,8 @@ public static class WorkflowStepVisitMaterializer
         }
 
         // Recursion into the child's entry step passes the same rootWorkflowRunId and depth + 1. A
-        // child entry step that is itself nested goes one level deeper per step, e.g. root depth 0
-        // gives children at 1, 2, 3. No depth limit is applied here.
+        // child entry step that is itself nested goes one level deeper per step, e.g. root depth 1
+        // gives children at 2, 3, 4. The depth limit is the one WorkflowRun.Start applies.
         var childResult = await MaterializeAsync(
                 projectStore,
                 agentStore,

@@ -10,6 +10,11 @@ namespace AgentOrchestrator.Application;
 
 public static class DependencyInjection
 {
+    /// <summary>
+    /// Registers the layer with Null stores. The host registers its own stores after this call, and
+    /// must supply <see cref="IUnitOfWork"/>, <see cref="IInteractionAlertService"/> and an
+    /// <see cref="IResourceAllocationStore"/> (for example <see cref="AddInMemoryResourceAllocationStore"/>).
+    /// </summary>
     public static IServiceCollection AddApplication(
         this IServiceCollection services,
         IConfiguration? configuration = null)
