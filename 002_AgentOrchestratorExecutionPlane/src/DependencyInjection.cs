@@ -53,7 +53,8 @@ public static class DependencyInjection
             return options;
         });
         services.AddSingleton<IWorkspaceManager, LocalWorkspaceManager>();
-        services.AddSingleton<IExecutionEventStore, NullExecutionEventStore>();
+        // TryAdd keeps an event store the host registered before, such as the Local Agent's HTTP store.
+        services.TryAddSingleton<IExecutionEventStore, NullExecutionEventStore>();
         services.AddSingleton<IAgentResolver, AgentResolver>();
         services.AddSingleton<AgentExecutionContextFactory>();
         // Scoped, unlike the singletons around it, so each scope gets its own coordinator;
@@ -157,8 +158,8 @@ public static class DependencyInjection
         this IServiceCollection services,
         IConfiguration? configuration = null)
     {
-        services.AddOptions<ExecutionSchedulerOptions>()
-            .BindIfConfigured(configuration, "ExecutionScheduler");
+        Application.DependencyInjection.BindIfConfigured(
+            services.AddOptions<ExecutionSchedulerOptions>(), configuration, "ExecutionScheduler");
 
         // The concrete singleton is the single instance; both registrations below forward to it,
         // so the idle signal and the hosted service are the same object and share state.

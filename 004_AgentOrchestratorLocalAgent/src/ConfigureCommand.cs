@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using AgentOrchestrator.Contracts.Common;
-using AgentOrchestrator.Execution;
 
 namespace AgentOrchestrator.LocalAgent;
 

@@ -43,6 +43,7 @@ public static class DependencyInjection
                 // malformed URL throws here.
                 client.BaseAddress = new Uri(options.ControlPlaneBaseUrl, UriKind.Absolute);
             });
+        services.AddControlPlaneHeaderClient();
 
         // A singleton, so claim results outlive the scope that stored them and reach later scopes.
         services.AddSingleton<RemoteClaimedExecutionCache>();

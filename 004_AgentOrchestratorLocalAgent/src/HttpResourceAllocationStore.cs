@@ -4,7 +4,6 @@ using AgentOrchestrator.Application.Abstractions;
 using AgentOrchestrator.Contracts.Executions;
 using AgentOrchestrator.Domain.Agents;
 using AgentOrchestrator.Domain.Common;
-using AgentOrchestrator.Execution;
 namespace AgentOrchestrator.LocalAgent;
 
 /// <summary>
@@ -77,8 +76,8 @@ public sealed class HttpResourceAllocationStore(IHttpClientFactory clients, Remo
         {
             // The result of the local release is ignored: once the Control Plane has accepted, the
             // cache entry is removed whatever the local state transition reports.
-            allocation.ReleaseWithToken(leaseToken, DateTimeOffset.UtcNow, ResourceAllocationReleaseReason.Released);
-            _ = _cache.Remove(allocation.ExecutionId);
+            allocation.ReleaseWithToken(leaseToken, DateTimeOffset.UtcNow, ResourceAllocationReleaseReason.Normal);
+            _cache.Remove(allocation.ExecutionId);
             return Result.Success();
         }
 

@@ -22,6 +22,13 @@ public sealed class RemoteClaimedExecutionCache
     internal bool TryGet(Guid executionId, out RemoteClaimedExecution claimed) => _items.TryGetValue(executionId, out claimed!);
     public void Remove(Guid executionId) => _items.TryRemove(executionId, out _);
     internal IEnumerable<RemoteClaimedExecution> Values => _items.Values;
+    internal bool TryGetByResource(Guid agentResourceId, out RemoteClaimedExecution claimed) => TryFind(x => x.Resource.Id == agentResourceId, out claimed);
+    internal bool TryGetByTask(Guid taskId, out RemoteClaimedExecution claimed) => TryFind(x => x.Task.Id == taskId, out claimed);
+    internal bool TryGetByProject(Guid projectId, out RemoteClaimedExecution claimed) => TryFind(x => x.Project.Id == projectId, out claimed);
+    internal bool TryGetByAgent(Guid agentId, out RemoteClaimedExecution claimed) => TryFind(x => x.Agent.Id == agentId, out claimed);
+    internal bool TryGetByRepository(Guid repositoryId, out RemoteClaimedExecution claimed) => TryFind(x => x.Repositories.ContainsKey(repositoryId), out claimed);
+    /// <summary>The first cached claim that matches.</summary>
+    private bool TryFind(Func<RemoteClaimedExecution, bool> match, out RemoteClaimedExecution claimed) => (claimed = _items.Values.FirstOrDefault(match)!) is not null;
 }
 
 public sealed class RemoteExecutionRepository : IExecutionRepository
@@ -58,11 +65,11 @@ public sealed class RemoteExecutionUnitOfWork : IUnitOfWork
     {
         // Only works after GetByIdAsync ran earlier in the same async flow.
         var execution = RemoteExecutionRepository.CurrentExecution ?? throw new InvalidOperationException("No claimed execution is active in this Local Agent scope.");
-        // PendingApproval has no report call and counts as success. States without an arm become a
+        // Pending has no report call and counts as success. States without an arm become a
         // conflict, which then surfaces as an exception.
         var result = execution.Status switch
         {
-            ExecutionStatus.PendingApproval => Result.Success(execution), ExecutionStatus.Preparing => await _reporting.MarkPreparingAsync(execution.Id, cancellationToken).ConfigureAwait(false),
+            ExecutionStatus.Pending => Result.Success(execution), ExecutionStatus.Preparing => await _reporting.MarkPreparingAsync(execution.Id, cancellationToken).ConfigureAwait(false),
             ExecutionStatus.Running => await _reporting.MarkRunningAsync(execution.Id, cancellationToken).ConfigureAwait(false),
             ExecutionStatus.Succeeded => await _reporting.MarkSucceededAsync(execution.Id, execution.ResultSnapshot, _usageContext?.Usage, _providerSessionContext?.ProviderSessionId, cancellationToken).ConfigureAwait(false),
             ExecutionStatus.Failed => await _reporting.MarkFailedAsync(execution.Id, execution.FailureReason ?? "Execution failed.", _rateLimitContext?.RateLimit, execution.ResultSnapshot, _usageContext?.Usage, _providerSessionContext?.ProviderSessionId, cancellationToken).ConfigureAwait(false),

@@ -5,7 +5,8 @@
 // it received at GET /stub/state.
 // Start: dotnet run --project stubs/ControlPlane -- --urls http://127.0.0.1:5100 --apiKey <organization key> --executions <file.json>
 // The file: {"executions":[{"title","description","agentKey","accessMode":"Subscription|Api","model","cloneUrl","revision",
-//            "revisionKind":"Branch|Commit","executionMode","apiKey":"<key handed out by the credential call>"}],
+//            "revisionKind":"Branch|Commit","executionMode","apiKey":"<key handed out by the credential call>",
+//            "credentialReference":"<name of the key saved by `ao-local-agent configure`>"}],
 //            "webAppBaseUrl":"…", "release":{"version":"…","artifacts":{"<RID>":"<archive path>"}}} (all but title, agentKey, cloneUrl optional)
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -52,7 +53,7 @@ app.MapPost("/api/executions/claim", (ClaimExecutionsRequest request, HttpContex
             return new ClaimedExecutionResponse(run.ExecutionId, run.TaskId, run.AgentResourceId, run.AllocationId.Value, run.LeaseToken.Value, run.LeaseExpiresAt.Value,
                 new ExecutionCoordinationSnapshotResponse(organizationId, run.ProjectId, run.WorkspaceId, p.Title, p.Description, run.AgentId, p.AgentKey, p.AccessMode,
                     [run.RepositoryId], [new WorkspaceRepositoryBindingResponse(run.RepositoryId, name, p.CloneUrl, kind == "Branch" ? p.Revision : "main", kind, p.Revision)],
-                    p.Model, p.ExecutionMode));
+                    p.Model, p.ExecutionMode, AgentCredentialReferenceId: p.CredentialReference));
         }).ToList();
 });
 
@@ -181,7 +182,7 @@ IResult? Lease(Guid id, Guid allocationId, Guid leaseToken) =>
 
 sealed record Plan(List<PlannedExecution> Executions, string? WebAppBaseUrl = null, PlannedRelease? Release = null);
 sealed record PlannedExecution(string Title, string AgentKey, string CloneUrl, string? Description = null, string AccessMode = "Subscription", string? Model = null,
-    string Revision = "main", string? RevisionKind = null, string? ExecutionMode = null, string? ApiKey = null);
+    string Revision = "main", string? RevisionKind = null, string? ExecutionMode = null, string? ApiKey = null, string? CredentialReference = null);
 sealed record PlannedRelease(string Version, Dictionary<string, string> Artifacts);
 
 sealed class Run

@@ -211,11 +211,12 @@ public sealed class AgentResource : Entity
         AgentAccessMode accessMode,
         string? model = null,
         AgentExecutionMode? executionMode = null,
-        string? reasoningEffort = null)
+        string? reasoningEffort = null,
+        string? credentialReferenceId = null)
     {
         if (id == Guid.Empty) throw new ArgumentException("AgentResource id is required.", nameof(id));
 
-        var resource = Create(organizationId, agentId, displayName, accessMode, model: model, executionMode: executionMode, reasoningEffort: reasoningEffort);
+        var resource = Create(organizationId, agentId, displayName, accessMode, credentialReferenceId, model: model, executionMode: executionMode, reasoningEffort: reasoningEffort);
         resource.Id = id;
         return resource;
     }

@@ -1,5 +1,6 @@
+using AgentOrchestrator.Domain.Agents;
 using AgentOrchestrator.Domain.Executions;
-using AgentOrchestrator.Domain.Resources;
+using AgentOrchestrator.Domain.Tasks;
 using AgentOrchestrator.Domain.Workflows;
 using AgentOrchestrator.ExecutionPlane.Workspaces;
 
@@ -7,6 +8,39 @@ namespace AgentOrchestrator.ExecutionPlane.Agents;
 
 public sealed class AgentExecutionContextFactory
 {
+    /// <summary>
+    /// Builds the agent's view of one execution: the task with the workspace layout, root input and inbound
+    /// context appended to its description, the resource's settings, and the session to resume when it was
+    /// recorded under this agent (or under no agent key).
+    /// </summary>
+    public AgentExecutionContext Create(
+        Execution execution,
+        DevelopmentTask task,
+        AgentResource resource,
+        string agentKey,
+        PhysicalWorkspace workspace,
+        WorkflowStepContext? inboundContext = null,
+        string? rootInput = null)
+    {
+        var layout = (execution.Workspace?.Repositories ?? [])
+            .Select(entry => DescribeRepository(
+                workspace.RootPath,
+                workspace.RepositoryLocations[entry.RepositoryId],
+                entry.RequestedRevisionKind,
+                entry.RequestedRevisionValue))
+            .ToList();
+        var description = ComposeDescription(task.Description, layout, inboundContext, rootInput);
+        var snapshot = AgentTaskSnapshot.Create(task.Id, task.Title, description, workspace.Repositories.Select(r => r.RepositoryId));
+        var resumes = execution.ResumeFromAgentKey is null
+            || string.Equals(execution.ResumeFromAgentKey, agentKey, StringComparison.OrdinalIgnoreCase);
+
+        return new AgentExecutionContext(execution.Id, resource.Id, agentKey, snapshot, workspace)
+        {
+            Settings = AgentExecutionSettings.FromResource(resource),
+            ResumeFromSessionId = resumes ? execution.ResumeFromSessionId : null,
+        };
+    }
+
     /// <summary>
     /// Appends the workspace layout, the root input and the inbound <see cref="WorkflowStepContext"/> to the
     /// agent's task description. The layout tells the agent that repositories live in subdirectories of the

@@ -1,5 +1,4 @@
 using AgentOrchestrator.Domain.Executions;
-using AgentOrchestrator.Domain.Resources;
 using AgentOrchestrator.ExecutionPlane.Workspaces;
 using System.Linq;
 

@@ -184,7 +184,7 @@ public sealed partial class ExecutionCoordinator(
 
             try
             {
-                await AppendAsync(executionId, ExecutionEventType.AgentLeaseLost,
+                await AppendAsync(executionId, ExecutionEventType.ResourceLeaseLost,
                     FormatLeaseLostEventMessage(allocationId, agentResourceId, reason),
                     CancellationToken.None)
                     .ConfigureAwait(false);
@@ -328,7 +328,7 @@ public sealed partial class ExecutionCoordinator(
 
         try
         {
-            await AppendAsync(execution.Id, ExecutionEventType.ResourceSelected,
+            await AppendAsync(execution.Id, ExecutionEventType.ResourceAllocated,
                 selected.Value.AgentResourceId.ToString("D"), cancellationToken).ConfigureAwait(false);
         }
         catch { }
@@ -366,7 +366,7 @@ public sealed partial class ExecutionCoordinator(
 
                     try
                     {
-                        await AppendAsync(executionId, ExecutionEventType.WorkspaceCleanupFailed,
+                        await AppendAsync(executionId, ExecutionEventType.CleanupFailed,
                             "resource_release_failed: " + recorded.Error.Code + ": " + recorded.Error.Message,
                             CancellationToken.None)
                             .ConfigureAwait(false);
@@ -393,7 +393,7 @@ public sealed partial class ExecutionCoordinator(
 
                     try
                     {
-                        await AppendAsync(executionId, ExecutionEventType.WorkspaceCleanupFailed,
+                        await AppendAsync(executionId, ExecutionEventType.CleanupFailed,
                             "resource_release_failed: " + recorded.Error.Code + ": " + recorded.Error.Message,
                             CancellationToken.None)
                             .ConfigureAwait(false);
@@ -423,7 +423,7 @@ public sealed partial class ExecutionCoordinator(
         {
             try
             {
-                await AppendAsync(executionId, ExecutionEventType.WorkspaceCleanupFailed,
+                await AppendAsync(executionId, ExecutionEventType.CleanupFailed,
                     "resource_release_fault: " + cleanupException.GetType().Name + ": " + cleanupException.Message,
                     CancellationToken.None)
                     .ConfigureAwait(false);
@@ -513,7 +513,7 @@ public sealed partial class ExecutionCoordinator(
                 entry.RepositoryId,
                 repository.Name,
                 repository.CloneUrl,
-                LocalMirrorPath: string.Empty,
+                RelativePath: string.Empty,
                 repository.DefaultBranch,
                 entry.RequestedRevisionKind.ToString(),
                 entry.RequestedRevisionValue));
@@ -641,11 +641,11 @@ public sealed partial class ExecutionCoordinator(
 
         var terminalEvent = agentResult.Status switch
         {
-            AgentCompletionStatus.Succeeded => ExecutionEventType.Succeeded,
-            AgentCompletionStatus.Failed => ExecutionEventType.Failed,
-            AgentCompletionStatus.Cancelled when timedOut => ExecutionEventType.TimedOut,
-            AgentCompletionStatus.Cancelled => ExecutionEventType.Cancelled,
-            _ => ExecutionEventType.Failed,
+            AgentCompletionStatus.Succeeded => ExecutionEventType.ExecutionCompleted,
+            AgentCompletionStatus.Failed => ExecutionEventType.ExecutionFailed,
+            AgentCompletionStatus.Cancelled when timedOut => ExecutionEventType.ExecutionTimedOut,
+            AgentCompletionStatus.Cancelled => ExecutionEventType.ExecutionCancelled,
+            _ => ExecutionEventType.ExecutionFailed,
         };
 
         try
@@ -686,7 +686,7 @@ public sealed partial class ExecutionCoordinator(
         if (execution.Status is not (ExecutionStatus.Cancelled or ExecutionStatus.TimedOut or
             ExecutionStatus.Failed or ExecutionStatus.Succeeded))
         {
-            execution.MarkCancelled(snapshot: null);
+            execution.MarkCancelled(resultSnapshot: null);
         }
 
         try
@@ -697,7 +697,7 @@ public sealed partial class ExecutionCoordinator(
 
         try
         {
-            await AppendAsync(execution.Id, ExecutionEventType.Cancelled, reason, cancellationToken).ConfigureAwait(false);
+            await AppendAsync(execution.Id, ExecutionEventType.ExecutionCancelled, reason, cancellationToken).ConfigureAwait(false);
         }
         catch { }
     }
@@ -713,7 +713,7 @@ public sealed partial class ExecutionCoordinator(
         if (execution.Status is not (ExecutionStatus.Cancelled or ExecutionStatus.TimedOut or
             ExecutionStatus.Failed or ExecutionStatus.Succeeded))
         {
-            execution.MarkFailed(reason, snapshot: null);
+            execution.MarkFailed(reason, resultSnapshot: null);
         }
 
         try
@@ -726,7 +726,7 @@ public sealed partial class ExecutionCoordinator(
             {
                 await AppendAsync(
                     execution.Id,
-                    ExecutionEventType.Failed,
+                    ExecutionEventType.ExecutionFailed,
                     $"Persistence failed while recording failure: {persistenceException.GetType().Name}: {persistenceException.Message}. Original: {reason}",
                     cancellationToken).ConfigureAwait(false);
             }
@@ -736,7 +736,7 @@ public sealed partial class ExecutionCoordinator(
 
         try
         {
-            await AppendAsync(execution.Id, ExecutionEventType.Failed, reason, cancellationToken).ConfigureAwait(false);
+            await AppendAsync(execution.Id, ExecutionEventType.ExecutionFailed, reason, cancellationToken).ConfigureAwait(false);
         }
         catch { }
     }
@@ -757,7 +757,7 @@ public sealed partial class ExecutionCoordinator(
                                  cleanupException.Message;
             try
             {
-                await AppendAsync(physical.ExecutionId, ExecutionEventType.WorkspaceCleanupFailed,
+                await AppendAsync(physical.ExecutionId, ExecutionEventType.CleanupFailed,
                     failureSummary, CancellationToken.None).ConfigureAwait(false);
             }
             catch { }

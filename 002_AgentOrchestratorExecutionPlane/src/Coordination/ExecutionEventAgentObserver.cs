@@ -38,7 +38,7 @@ internal sealed class ExecutionEventAgentObserver(
             // Checked inside the gate so a Completed that is already appending cannot interleave
             // with a later start, message or progress event.
             EnsureNotCompleted();
-            await eventStore.AppendAsync(executionId, ExecutionEventType.AgentProcessStarted, notification.AgentKey, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await eventStore.AppendAsync(executionId, ExecutionEventType.AgentSessionStarted, notification.AgentKey, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -58,7 +58,7 @@ internal sealed class ExecutionEventAgentObserver(
             EnsureNotCompleted();
             // The kind is interpolated verbatim into the JSON payload with no escaping, so it is
             // only well-formed while Kind's text contains no quotes or backslashes.
-            await eventStore.AppendAsync(executionId, ExecutionEventType.AgentMessage, notification.Text, $"{{\"kind\":\"{notification.Kind}\"}}", cancellationToken).ConfigureAwait(false);
+            await eventStore.AppendAsync(executionId, ExecutionEventType.AgentMessageReceived, notification.Text, $"{{\"kind\":\"{notification.Kind}\"}}", cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -74,7 +74,7 @@ internal sealed class ExecutionEventAgentObserver(
         try
         {
             EnsureNotCompleted();
-            await eventStore.AppendAsync(executionId, ExecutionEventType.AgentProgress, notification.Message, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await eventStore.AppendAsync(executionId, ExecutionEventType.AgentProgressReported, notification.Message, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -98,7 +98,7 @@ internal sealed class ExecutionEventAgentObserver(
 
             await eventStore.AppendAsync(
                 executionId,
-                ExecutionEventType.AgentCompleted,
+                ExecutionEventType.AgentSessionCompleted,
                 notification.Summary ?? notification.Status.ToString(),
                 $"{{\"status\":\"{notification.Status}\"}}",
                 cancellationToken).ConfigureAwait(false);

@@ -227,11 +227,11 @@ public sealed class CliGitClient : IGitClient
 
         var observer = new CapturingProcessObserver();
         var definition = new ProcessDefinition(
-            executable: _gitExecutable,
-            arguments: args,
-            workingDirectory: workingDirectory,
-            environment: RestrictedGitEnvironment,
-            timeout: TimeSpan.FromMinutes(10));
+            Executable: _gitExecutable,
+            Arguments: args,
+            WorkingDirectory: workingDirectory,
+            EnvironmentVariables: RestrictedGitEnvironment,
+            Timeout: TimeSpan.FromMinutes(10));
 
         ProcessExecutionResult result;
         try

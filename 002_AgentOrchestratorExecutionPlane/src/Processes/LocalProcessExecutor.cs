@@ -183,7 +183,7 @@ public sealed class LocalProcessExecutor : IProcessExecutor
         {
             // OnStartedAsync gets the linked token, so a cancellation during it is expected and
             // ignored; the run still continues into draining and finalization.
-            await observer.OnStartedAsync(new ProcessStartedNotification(definition, startTime), linkedCts.Token)
+            await observer.OnStartedAsync(new ProcessStartedNotification(TryGetId(process), startTime, definition.Executable, workingDirectory), linkedCts.Token)
                 .ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (linkedCts.IsCancellationRequested)

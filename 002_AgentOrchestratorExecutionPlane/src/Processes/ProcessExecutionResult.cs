@@ -25,6 +25,12 @@ public sealed record ProcessExecutionResult(
     /// </summary>
     public bool Succeeded => Completion == ProcessCompletionKind.Exited && ExitCode == 0;
 
+    public int StdoutCharCount { get; init; }
+
+    public int StderrCharCount { get; init; }
+
+    public string? StderrTail { get; init; }
+
     /// <summary>
     /// Copies every field one to one, so the result always matches the last notification built,
     /// including a folded OnCompletedAsync failure.

@@ -121,6 +121,7 @@ public sealed partial class ExecutionSchedulerHostedService : BackgroundService,
             return;
         }
 
+        LogPolling(_logger, _options.Interval, _options.MaxConcurrentExecutions);
         while (!stoppingToken.IsCancellationRequested)
         {
             // Interval is the settle between (not within) ticks: each tick fully drains its claim
@@ -248,6 +249,9 @@ public sealed partial class ExecutionSchedulerHostedService : BackgroundService,
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Execution scheduler is disabled; no ticks will run.")]
     private static partial void LogDisabled(ILogger logger);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Execution scheduler is polling for executions every {Interval}, running at most {MaxConcurrentExecutions} at a time.")]
+    private static partial void LogPolling(ILogger logger, TimeSpan interval, int maxConcurrentExecutions);
 
     [LoggerMessage(Level = LogLevel.Error, Message = "Execution scheduler claim failed.")]
     private static partial void LogClaimFailed(ILogger logger, Exception exception);

@@ -3,7 +3,7 @@ namespace AgentOrchestrator.Contracts.Executions;
 /// <summary>
 /// Snapshot of task, agent and workspace context taken at claim time. Parameters from AgentModel on
 /// default to null, so callers can leave out workflow step, inbound context and resume details when
-/// they do not apply.
+/// they do not apply. AgentCredentialReferenceId names the resource's key in the agent's local secret store.
 /// </summary>
 public sealed record ExecutionCoordinationSnapshotResponse(
     Guid OrganizationId,
@@ -23,4 +23,5 @@ public sealed record ExecutionCoordinationSnapshotResponse(
     WorkflowStepContextResponse? InboundContext = null,
     string? RootInput = null,
     string? ResumeFromSessionId = null,
-    string? ResumeFromAgentKey = null);
+    string? ResumeFromAgentKey = null,
+    string? AgentCredentialReferenceId = null);

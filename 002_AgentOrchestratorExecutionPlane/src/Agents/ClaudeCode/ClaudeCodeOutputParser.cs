@@ -1,5 +1,4 @@
 using System.Text.Json;
-using AgentOrchestrator.Domain.Enums;
 using AgentOrchestrator.ExecutionPlane.Agents.Common;
 using AgentOrchestrator.ExecutionPlane.Processes;
 

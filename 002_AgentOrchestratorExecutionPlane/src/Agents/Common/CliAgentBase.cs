@@ -52,7 +52,7 @@ public abstract class CliAgentBase<TOptions, TParser, TStreamEvent, TStreamExcep
         try
         {
             var resolved = await ResolveCredentialAsync(context.AgentResourceId, cancellationToken).ConfigureAwait(false);
-            if (resolved.IsError || resolved.Value is null)
+            if (resolved.IsFailure || resolved.Value is null)
             {
                 return await FailBeforeProcessAsync(
                         context,
@@ -66,11 +66,11 @@ public abstract class CliAgentBase<TOptions, TParser, TStreamEvent, TStreamExcep
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            return await FailBeforeProcessAsync(
+            return await CompleteBeforeProcessAsync(
                     context,
                     observer,
                     AgentKey,
-                    "Execution cancelled before start.")
+                    AgentResult.Cancelled("Execution cancelled before start."))
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -83,7 +83,6 @@ public abstract class CliAgentBase<TOptions, TParser, TStreamEvent, TStreamExcep
                 .ConfigureAwait(false);
         }
 
-        var definition = BuildProcessDefinition(context, credential);
         var parser = CreateParser();
         var run = new CliExecutionRun<TParser, TStreamEvent, TStreamException>(
             executionId: context.ExecutionId,
@@ -91,10 +90,12 @@ public abstract class CliAgentBase<TOptions, TParser, TStreamEvent, TStreamExcep
             parser: parser,
             observer: observer,
             createStreamException: CreateStreamException,
-            sanitizeMessage: SanitizeStreamMessage);
+            sanitizeMessage: SanitizeStreamMessage,
+            callerToken: cancellationToken);
 
         try
         {
+            var definition = BuildProcessDefinition(context, credential);
             var processResult = await _processExecutor
                 .RunAsync(
                     definition,
@@ -116,15 +117,11 @@ public abstract class CliAgentBase<TOptions, TParser, TStreamEvent, TStreamExcep
         {
             var result = WithProviderSessionId(MapResult(
                 run.Parser,
-                new ProcessExecutionResult
+                new ProcessExecutionResult(ProcessCompletionKind.Cancelled, null, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)
                 {
-                    Completion = ProcessCompletionKind.Cancelled,
-                    ExitCode = null,
                     StdoutCharCount = 0,
                     StderrCharCount = 0,
                     StderrTail = run.StderrTail(),
-                    StartedAt = DateTimeOffset.UtcNow,
-                    FinishedAt = DateTimeOffset.UtcNow,
                 },
                 callerCancelled: true,
                 stderrDigest: run.StderrDigest()), run.Parser);

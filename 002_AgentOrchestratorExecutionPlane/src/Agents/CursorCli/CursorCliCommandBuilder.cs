@@ -57,8 +57,8 @@ public sealed class CursorCliCommandBuilder
         {
             switch (resolved)
             {
-                // Plan uses Cursor's read-only --mode plan.
-                case AgentExecutionMode.Plan:
+                // ReadOnly uses Cursor's read-only --mode plan.
+                case AgentExecutionMode.ReadOnly:
                     args.Add("--mode");
                     args.Add("plan");
                     // --trust is what makes Cursor honor --sandbox; it stays paired with a
@@ -247,7 +247,7 @@ public sealed class CursorCliCommandBuilder
         CredentialMaterial? credential = null)
     {
         // Null means no overrides, so the child inherits the parent environment unchanged.
-        if (credential is null || credential.Kind == CredentialKind.None)
+        if (credential is null || credential.Kind == CredentialKind.HostAmbient)
         {
             return null;
         }

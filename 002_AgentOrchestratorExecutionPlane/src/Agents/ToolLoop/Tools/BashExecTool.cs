@@ -92,7 +92,7 @@ public sealed class BashExecTool : IWorkspaceTool
             // failure, so group it with the command-side outcome rather than as ToolFault.
             ProcessCompletionKind.Cancelled => ToolExecutionResult.CommandFailed(output),
             ProcessCompletionKind.TimedOut => ToolExecutionResult.Failed(output, $"command timed out after {timeoutSeconds}s"),
-            ProcessCompletionKind.FailedToStart => ToolExecutionResult.Failed(output, "command failed to start"),
+            ProcessCompletionKind.StartFailed => ToolExecutionResult.Failed(output, "command failed to start"),
             _ => ToolExecutionResult.Failed(output, $"unexpected completion: {result.Completion}"),
         };
     }
@@ -106,7 +106,7 @@ public sealed class BashExecTool : IWorkspaceTool
             : ("/bin/sh", new List<string> { "-c", command });
 
         return new ProcessDefinition(
-            FileName: fileName,
+            Executable: fileName,
             Arguments: args,
             WorkingDirectory: workspaceRoot,
             EnvironmentVariables: null,
@@ -204,7 +204,7 @@ public sealed class BashExecTool : IWorkspaceTool
             {
                 ProcessCompletionKind.Exited => $"exit code: {result.ExitCode}",
                 ProcessCompletionKind.TimedOut => "command timed out.",
-                ProcessCompletionKind.FailedToStart => $"command failed to start: {result.ErrorMessage}",
+                ProcessCompletionKind.StartFailed => $"command failed to start: {result.ErrorMessage}",
                 ProcessCompletionKind.Cancelled => "command was cancelled.",
                 _ => $"unexpected completion: {result.Completion}",
             });

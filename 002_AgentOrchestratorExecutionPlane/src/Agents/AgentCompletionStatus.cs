@@ -1,0 +1,8 @@
+namespace AgentOrchestrator.ExecutionPlane.Agents;
+
+public enum AgentCompletionStatus
+{
+    Succeeded,
+    Failed,
+    Cancelled,
+}

@@ -1,0 +1,7 @@
+namespace AgentOrchestrator.ExecutionPlane.Agents;
+
+public enum AgentMessageKind
+{
+    Assistant,
+    Tool,
+}

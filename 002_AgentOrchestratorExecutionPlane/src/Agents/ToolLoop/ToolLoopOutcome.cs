@@ -1,0 +1,9 @@
+namespace AgentOrchestrator.ExecutionPlane.Agents.ToolLoop;
+
+public enum ToolLoopOutcome
+{
+    Completed,
+    BudgetExceeded,
+    ModelError,
+    Cancelled,
+}

@@ -1,0 +1,8 @@
+namespace AgentOrchestrator.ExecutionPlane.Agents.ToolLoop.Tools;
+
+public enum ToolFailureKind
+{
+    None = 0,
+    ToolFault,
+    CommandReportedFailure,
+}
