@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace AgentOrchestrator.Domain.Common;
 
 /// <summary>
@@ -12,8 +14,10 @@ public class Result
 
     public DomainError? Error { get; }
 
+    [MemberNotNullWhen(false, nameof(Error))]
     public bool IsSuccess => Error is null;
 
+    [MemberNotNullWhen(true, nameof(Error))]
     public bool IsFailure => Error is not null;
 
     public static Result Success() => new(null);
