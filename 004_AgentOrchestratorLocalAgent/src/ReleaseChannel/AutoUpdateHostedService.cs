@@ -24,6 +24,9 @@ public sealed partial class AutoUpdateHostedService : BackgroundService
     private readonly IHostApplicationLifetime _lifetime;
     private readonly ILogger<AutoUpdateHostedService> _logger;
 
+    /// <summary>The executable an update replaces: this process's own (tests substitute another).</summary>
+    internal string ExecutablePath { get; init; } = Environment.ProcessPath!;
+
     public AutoUpdateHostedService(IHttpClientFactory clients, IOptions<ReleaseChannelOptions> options, IExecutionIdleSignal idleSignal,
         IHostApplicationLifetime lifetime, ILogger<AutoUpdateHostedService> logger)
     {
@@ -68,7 +71,7 @@ public sealed partial class AutoUpdateHostedService : BackgroundService
         while (!_idleSignal.IsIdle)
             await Task.Delay(IdlePollDelay, cancellationToken).ConfigureAwait(false);
 
-        var result = await UpdateCommand.ApplyAsync(client, artifact, Environment.ProcessPath!, OperatingSystem.IsWindows(), cancellationToken).ConfigureAwait(false);
+        var result = await UpdateCommand.ApplyAsync(client, artifact, ExecutablePath, OperatingSystem.IsWindows(), cancellationToken).ConfigureAwait(false);
         if (result.Outcome != UpdateCommand.ApplyOutcome.Applied)
         {
             suspension.Dispose();
