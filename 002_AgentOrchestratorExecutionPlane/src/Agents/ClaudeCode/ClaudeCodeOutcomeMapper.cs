@@ -26,7 +26,7 @@ public static class ClaudeCodeOutcomeMapper
             return CliOutcome.MissingResult(CliName, terminalResultMalformed, processResult, stderrDigest);
         }
 
-        var (inputTokens, outputTokens) = CliOutcome.ReadTokens(terminalResult.Usage, "input_tokens", "output_tokens");
+        var (inputTokens, outputTokens) = UsageJsonReader.ReadUsage(terminalResult.Usage, "input_tokens", "output_tokens");
         if (terminalResult.IsError || !string.Equals(terminalResult.Subtype, "success", StringComparison.Ordinal))
         {
             var detail = terminalResult.Errors.Count > 0

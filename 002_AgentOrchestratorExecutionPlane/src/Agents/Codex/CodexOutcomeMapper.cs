@@ -29,7 +29,7 @@ public static class CodexOutcomeMapper
             return CliOutcome.MissingResult(CliName, terminalResultMalformed, processResult, stderrDigest);
         }
 
-        var (inputTokens, outputTokens) = CliOutcome.ReadTokens(terminalResult.Usage, "input_tokens", "output_tokens");
+        var (inputTokens, outputTokens) = UsageJsonReader.ReadUsage(terminalResult.Usage, "input_tokens", "output_tokens");
         if (!terminalResult.IsSuccess)
         {
             return CliOutcome.Failed(

@@ -4,12 +4,12 @@ using AgentOrchestrator.ExecutionPlane.Processes;
 namespace AgentOrchestrator.ExecutionPlane.Agents.Common;
 
 /// <summary>
-/// The parts of a coding-CLI command line that the Claude Code, Codex and Copilot builders share: the prompt,
-/// the model, extra arguments with protected flags refused, and the credential environment.
+/// The parts of a coding-CLI command line that the four CLI builders share: the prompt, the model, extra
+/// arguments with protected flags refused, and the credential environment.
 /// </summary>
 internal static class CliCommandLine
 {
-    /// <summary>The title, then a blank line and the description when there is one.</summary>
+    /// <summary>The title, then a blank line and the description when there is one, e.g. "Fix bug\n\nDetails" on Unix.</summary>
     public static string BuildPrompt(AgentTaskSnapshot task)
     {
         ArgumentNullException.ThrowIfNull(task);

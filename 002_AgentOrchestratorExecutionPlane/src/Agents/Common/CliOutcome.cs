@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using AgentOrchestrator.ExecutionPlane.Git;
 using AgentOrchestrator.ExecutionPlane.Processes;
@@ -86,11 +85,6 @@ internal static partial class CliOutcome
             outputTokens);
     }
 
-    public static (int? InputTokens, int? OutputTokens) ReadTokens(JsonElement? usage, string inputProperty, string outputProperty) =>
-        usage is { ValueKind: JsonValueKind.Object } value
-            ? (ReadCount(value, inputProperty), ReadCount(value, outputProperty))
-            : (null, null);
-
     /// <summary>Drops control characters (keeping newlines and tabs), redacts secrets and truncates.</summary>
     public static string Sanitize(string message, int maxLength)
     {
@@ -103,11 +97,6 @@ internal static partial class CliOutcome
 
     private static string FormatExitCode(ProcessExecutionResult? processResult) =>
         processResult?.ExitCode?.ToString(CultureInfo.InvariantCulture) ?? "?";
-
-    private static int? ReadCount(JsonElement usage, string property) =>
-        usage.TryGetProperty(property, out var count) && count.ValueKind == JsonValueKind.Number && count.TryGetInt32(out var value)
-            ? value
-            : null;
 
     [GeneratedRegex(@"(?i)\b(sk-[A-Za-z0-9_\-]{8,}|Bearer\s+[A-Za-z0-9._~+/\-]+=*)")]
     private static partial Regex ProviderSecretPattern();

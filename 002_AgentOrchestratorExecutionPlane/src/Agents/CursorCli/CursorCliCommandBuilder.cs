@@ -123,40 +123,9 @@ public sealed class CursorCliCommandBuilder
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(options);
 
-        if (string.IsNullOrWhiteSpace(options.ExecutablePath))
-        {
-            throw new ArgumentException("ExecutablePath is required.", nameof(options));
-        }
-
-        var workingDirectory = context.Workspace.RootPath;
-        if (string.IsNullOrWhiteSpace(workingDirectory))
-        {
-            throw new ArgumentException("Workspace.RootPath is required.", nameof(context));
-        }
-
-        var prompt = BuildPrompt(context.Task);
-        var arguments = BuildArguments(prompt, options, context.Settings, context.ResumeFromSessionId);
-        var environment = BuildEnvironmentOverrides(options, credential);
-
-        return new ProcessDefinition(
-            Executable: options.ExecutablePath.Trim(),
-            Arguments: arguments,
-            WorkingDirectory: workingDirectory,
-            EnvironmentVariables: environment);
-    }
-
-    public static string BuildPrompt(AgentTaskSnapshot task)
-    {
-        ArgumentNullException.ThrowIfNull(task);
-        var title = task.Title.Trim();
-        var description = task.Description?.Trim();
-        if (string.IsNullOrEmpty(description))
-        {
-            return title;
-        }
-
-        // Blank line separates title from description, e.g. "Fix bug\n\nDetails" on Unix.
-        return title + Environment.NewLine + Environment.NewLine + description;
+        var arguments = BuildArguments(CliCommandLine.BuildPrompt(context.Task), options, context.Settings, context.ResumeFromSessionId);
+        var environment = CliCommandLine.BuildEnvironmentOverrides(credential, CompetingAuthEnvironmentVariableNames);
+        return CliCommandLine.CreateDefinition(options.ExecutablePath, context, arguments, environment);
     }
 
     internal static IReadOnlyList<string> BuildArguments(
@@ -185,87 +154,16 @@ public sealed class CursorCliCommandBuilder
         AppendExecutionMode(args, options, settings.ExecutionMode);
 
         // Per-execution override wins over the configured default.
-        var model = string.IsNullOrWhiteSpace(settings.Model) ? options.Model : settings.Model;
-        if (!string.IsNullOrWhiteSpace(model))
-        {
-            args.Add("--model");
-            args.Add(model.Trim());
-        }
+        CliCommandLine.AppendModel(args, settings, options.Model);
 
         // Extra arguments go after all governed flags and before `--`; empty entries are skipped,
         // and one protected flag rejects the whole build.
-        if (options.AdditionalArguments is { Count: > 0 } extra)
-        {
-            foreach (var argument in options.AdditionalArguments)
-            {
-                if (string.IsNullOrEmpty(argument))
-                {
-                    continue;
-                }
-
-                if (IsProtectedArgument(argument))
-                {
-                    throw new ArgumentException(
-                        $"AdditionalArguments cannot override protected Cursor CLI flag '{argument}'.",
-                        nameof(options));
-                }
-
-                args.Add(argument);
-            }
-        }
+        CliCommandLine.AppendAdditionalArguments(args, options.AdditionalArguments, ProtectedArgumentNames, "Cursor CLI");
 
         // Everything after `--` is the literal prompt (avoids shell re-quoting).
         args.Add("--");
         args.Add(prompt);
         return args;
-    }
-
-    internal static bool IsProtectedArgument(string argument)
-    {
-        var trimmed = argument.Trim();
-        if (trimmed.Length == 0)
-        {
-            return false;
-        }
-
-        // Normalize "--model=opus" -> "--model" for comparison.
-        var name = trimmed;
-        var equalsIndex = trimmed.IndexOf('=');
-        // Index 0 is excluded so an argument starting with '=' is compared whole; "-p=x"
-        // normalizes to "-p".
-        if (equalsIndex > 0)
-        {
-            name = trimmed[..equalsIndex];
-        }
-
-        // Matching ignores case, so "--MODEL" is also refused.
-        return ProtectedArgumentNames.Any(p => name.Equals(p, StringComparison.OrdinalIgnoreCase));
-    }
-
-    internal static IReadOnlyDictionary<string, string>? BuildEnvironmentOverrides(
-        CursorCliOptions options,
-        CredentialMaterial? credential = null)
-    {
-        // Null means no overrides, so the child inherits the parent environment unchanged.
-        if (credential is null || credential.Kind == CredentialKind.HostAmbient)
-        {
-            return null;
-        }
-
-        var merged = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var name in CompetingAuthEnvironmentVariableNames)
-        {
-            // Competing auth keys are blanked first; the credential's own values then overwrite
-            // them when it sets the same names.
-            merged[name] = string.Empty;
-        }
-
-        foreach (var (key, value) in credential.EnvironmentVariables)
-        {
-            merged[key] = value;
-        }
-
-        return merged;
     }
 
     /// <summary>
