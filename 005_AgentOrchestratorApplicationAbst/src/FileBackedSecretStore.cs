@@ -42,9 +42,7 @@ public sealed class FileBackedSecretStore : ISecretStore
                 $"Secret '{referenceId}' in '{_path}' has an unknown kind '{entry.Kind}'."));
         }
 
-        return Result.Success(new SecretMaterial(
-            kind,
-            new Dictionary<string, string>(entry.EnvironmentVariables ?? [], StringComparer.Ordinal)));
+        return Result.Success(new SecretMaterial(kind, entry.EnvironmentVariables ?? []));
     }
 
     public async Task<Result<bool>> ExistsAsync(string referenceId, CancellationToken cancellationToken = default)
@@ -75,7 +73,7 @@ public sealed class FileBackedSecretStore : ISecretStore
             return Result.Failure<Dictionary<string, SecretEntry?>>(DomainError.Validation(
                 $"The secrets file '{_path}' is malformed: {exception.Message}"));
         }
-        catch (IOException exception)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             return Result.Failure<Dictionary<string, SecretEntry?>>(DomainError.Unavailable(
                 $"The secrets file '{_path}' could not be read: {exception.Message}"));

@@ -13,10 +13,10 @@ public sealed class ResourceAllocationRecoveryService : IResourceAllocationRecov
     private readonly IResourceAllocationStore _store;
     private readonly IExecutionEventStore _eventStore;
 
-    public ResourceAllocationRecoveryService(IResourceAllocationStore store, IExecutionEventStore? eventStore = null)
+    public ResourceAllocationRecoveryService(IResourceAllocationStore store, IExecutionEventStore eventStore)
     {
         _store = store ?? throw new ArgumentNullException(nameof(store));
-        _eventStore = eventStore ?? new NullExecutionEventStore();
+        _eventStore = eventStore ?? throw new ArgumentNullException(nameof(eventStore));
     }
 
     public async Task<ResourceAllocationRecoveryResult> RecoverExpiredAllocationsAsync(

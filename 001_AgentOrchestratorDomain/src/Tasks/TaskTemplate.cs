@@ -25,7 +25,7 @@ public sealed class TaskTemplate : Entity
     public int Version { get; private set; } = 1;
 
     /// <summary>
-    /// The current repository links; a replaced set creates new links to be staged for insert.
+    /// The current repository links; every update creates them anew, to be staged for insert.
     /// </summary>
     public IReadOnlyList<TaskTemplateRepository> RepositoryLinks => _repositoryLinks;
 
@@ -119,10 +119,7 @@ public sealed class TaskTemplate : Entity
         Instructions = normalizedInstructions;
         RequestedAgentIds = agentIds;
         PreferredAgentResourceId = preferredAgentResourceId;
-        if (!validatedRepositoryIds.SequenceEqual(RepositoryIds))
-        {
-            _repositoryLinks.Clear();
-            _repositoryLinks.AddRange(validatedRepositoryIds.Select(repositoryId => TaskTemplateRepository.Create(Id, repositoryId)));
-        }
+        _repositoryLinks.Clear();
+        _repositoryLinks.AddRange(validatedRepositoryIds.Select(repositoryId => TaskTemplateRepository.Create(Id, repositoryId)));
     }
 }
