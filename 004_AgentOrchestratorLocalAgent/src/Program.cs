@@ -86,7 +86,7 @@ internal sealed partial class ControlPlaneCredentialResolver : AgentOrchestrator
                 response, nameof(AgentOrchestrator.Contracts.Executions.ExecutionCredentialResponse), cancellationToken).ConfigureAwait(false);
             // The payload must name a known credential kind and carry at least one environment
             // variable (the agent's key); anything else is treated like an unreachable Control Plane.
-            if (body is not { EnvironmentVariables.Count: > 0 } || !Enum.TryParse<AgentOrchestrator.Application.Abstractions.CredentialKind>(body.Kind, out var kind))
+            if (body is not { EnvironmentVariables.Count: > 0 } || !Enum.TryParse<AgentOrchestrator.Application.Abstractions.CredentialKind>(body.Kind, out var kind) || !Enum.IsDefined(kind))
             { LogCentralMalformed(_logger, claimed.ExecutionId); return new CentralFetch(null, false); }
             return new CentralFetch(AgentOrchestrator.Application.Abstractions.CredentialMaterial.FromEnvironmentOverrides(kind, body.EnvironmentVariables), false);
         }

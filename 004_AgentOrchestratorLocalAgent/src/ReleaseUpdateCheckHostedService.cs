@@ -64,7 +64,7 @@ public sealed partial class ReleaseUpdateCheckHostedService : BackgroundService
         }
     }
 
-    private static ReleaseChannelOptions Validated(IOptions<ReleaseChannelOptions> options)
+    internal static ReleaseChannelOptions Validated(IOptions<ReleaseChannelOptions> options)
     {
         // A missing options value falls back to defaults, and Validate still runs on it, so bad
         // settings fail at construction rather than on the first check.

@@ -31,7 +31,7 @@ var gate = new object();
 app.Use(async (http, next) =>
 {
     var path = http.Request.Path.Value ?? "";
-    if ((path.StartsWith("/api/") || path.StartsWith("/executions/")) && path != "/api/config" && http.Request.Headers["X-Api-Key"] != apiKey)
+    if (path.StartsWith("/api/") && http.Request.Headers["X-Api-Key"] != apiKey)
     {
         lock (gate) refused.Add($"{DateTimeOffset.UtcNow:O} {http.Request.Method} {path}");
         http.Response.StatusCode = StatusCodes.Status401Unauthorized;
@@ -116,25 +116,21 @@ app.MapPost("/api/executions/{id:guid}/lease/release", (Guid id, ReleaseExecutio
 
 // The credential of an Api-mode execution, checked against the lease and attempt headers the agent sends; an
 // execution given no apiKey in the file has no central credential (404), so the agent falls back to its local key.
-var credentialReference = (Guid id, JsonObject body, HttpRequest http) =>
+app.MapPut("/api/executions/{id:guid}/credential-reference", (Guid id, JsonObject body, HttpRequest http) =>
 {
-    string? Header(string suffix) => http.Headers.FirstOrDefault(h => h.Key.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault();
-    var (leaseId, attempt) = (Header("Lease-Id"), Header("Attempt"));
+    var (leaseId, attempt) = (http.Headers["X-Execution-Lease-Id"].ToString(), http.Headers["X-Execution-Attempt"].ToString());
     lock (gate)
     {
         if (Find(id) is not { } run) return Results.NotFound();
         run.CredentialCalls.Add(new { at = DateTimeOffset.UtcNow, body, leaseId, attempt });
-        if (run.LeaseReleasedAt is not null || (leaseId != run.AllocationId?.ToString() && leaseId != run.LeaseToken?.ToString()) || attempt != "1")
+        if (run.LeaseReleasedAt is not null || leaseId != run.LeaseToken?.ToString() || attempt != "1")
             return Results.Conflict(new { success = false, error = "This agent does not hold the lease for this attempt." });
         if (run.Plan.AccessMode != "Api" || run.Plan.ApiKey is null) return Results.NotFound(new { success = false, error = "No central credential." });
         var variable = run.Plan.AgentKey == "openai-api" ? "OPENAI_API_KEY" : "ANTHROPIC_API_KEY";
         var credential = new ExecutionCredentialResponse("ApiKey", new Dictionary<string, string> { [variable] = run.Plan.ApiKey });
-        // The envelope carries the payload under `data` and also flat, for a reader that takes the bare record.
-        return Results.Json(new { success = true, data = credential, credential.Kind, credential.EnvironmentVariables });
+        return Results.Json(new { success = true, data = credential });
     }
-};
-app.MapPut("/executions/{id:guid}/credential-reference", credentialReference);
-app.MapPut("/api/executions/{id:guid}/credential-reference", credentialReference);
+});
 
 app.MapPut("/api/nodes/{nodeId:guid}/capabilities", (Guid nodeId, ReportNodeCapabilitiesRequest request) =>
 {
@@ -158,8 +154,7 @@ app.MapPost("/api/nodes/{nodeId:guid}/logs", (Guid nodeId, RelayLogEntriesReques
     return Results.Ok();
 });
 
-foreach (var path in new[] { "/config", "/api/config" })
-    app.MapGet(path, (HttpRequest http) => new WebAppConfigResponse(plan.WebAppBaseUrl ?? $"{http.Scheme}://{http.Host}/"));
+app.MapGet("/config", (HttpRequest http) => new WebAppConfigResponse(plan.WebAppBaseUrl ?? $"{http.Scheme}://{http.Host}/"));
 
 // Release channel: a manifest built from the archives named in the file, each checksum taken from the bytes served.
 app.MapGet("/release/manifest.json", (HttpRequest http) => plan.Release is not { } release ? Results.NotFound()

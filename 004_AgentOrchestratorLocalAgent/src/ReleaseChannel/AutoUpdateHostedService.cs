@@ -31,8 +31,7 @@ public sealed partial class AutoUpdateHostedService : BackgroundService
         IHostApplicationLifetime lifetime, ILogger<AutoUpdateHostedService> logger)
     {
         _clients = clients ?? throw new ArgumentNullException(nameof(clients));
-        _options = (options ?? throw new ArgumentNullException(nameof(options))).Value ?? new ReleaseChannelOptions();
-        _options.Validate();
+        _options = ReleaseUpdateCheckHostedService.Validated(options);
         _idleSignal = idleSignal ?? throw new ArgumentNullException(nameof(idleSignal));
         _lifetime = lifetime ?? throw new ArgumentNullException(nameof(lifetime));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
