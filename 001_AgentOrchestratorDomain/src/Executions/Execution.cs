@@ -432,6 +432,7 @@ public sealed partial class Execution : Entity
         // The resource is dropped, so the retried attempt must be assigned again before
         // MarkPreparing succeeds.
         AgentResourceId = null;
+        ExecutionNodeId = null;
         Workspace = null;
         StartedAt = null;
         CompletedAt = null;

@@ -54,6 +54,7 @@ public class ExecutionTests
     public void Retry_after_dead_letter_resets_the_attempt_and_records_the_revival()
     {
         var execution = Running();
+        execution.AssignNode(Guid.NewGuid());
         Assert.True(execution.MarkDeadLettered(DateTimeOffset.UtcNow).IsFailure);
         Assert.True(execution.MarkFailed("boom").IsSuccess);
         Assert.True(execution.MarkDeadLettered(DateTimeOffset.UtcNow).IsSuccess);
@@ -66,6 +67,7 @@ public class ExecutionTests
         Assert.True(execution.WasRevivedFromDeadLetter);
         Assert.False(execution.IsDeadLettered);
         Assert.Null(execution.AgentResourceId);
+        Assert.Null(execution.ExecutionNodeId);
         Assert.Equal("boom", execution.FailureReason);
         Assert.True(execution.RequeueForRetry(null).IsFailure);
     }
