@@ -21,6 +21,7 @@ public sealed class LocalExecutionEnvironment : IExecutionEnvironment
             "workspaces",
             request.ExecutionId.ToString("N"));
 
+        var derived = new HashSet<string>(StringComparer.Ordinal);
         var repositories = request.Repositories
             .Select((repo, index) =>
             {
@@ -28,6 +29,8 @@ public sealed class LocalExecutionEnvironment : IExecutionEnvironment
                 var folder = string.IsNullOrWhiteSpace(repo.RelativePath)
                     ? SanitizeFolderName(repo.Name, index)
                     : repo.RelativePath.Trim();
+                // A derived name already given to an earlier repository gets the index appended.
+                if (string.IsNullOrWhiteSpace(repo.RelativePath) && !derived.Add(folder)) folder = $"{folder}-{index}";
                 return repo with { RelativePath = folder };
             })
             .ToArray();
@@ -39,8 +42,7 @@ public sealed class LocalExecutionEnvironment : IExecutionEnvironment
     {
         if (string.IsNullOrWhiteSpace(name))
         {
-            // The index fallback keeps folders distinct, though two repositories with the same
-            // name still share one folder.
+            // The index fallback keeps folders distinct.
             return $"repo-{index}";
         }
 

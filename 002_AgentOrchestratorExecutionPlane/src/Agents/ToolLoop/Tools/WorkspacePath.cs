@@ -131,6 +131,12 @@ internal static class WorkspacePath
             {
                 return false;
             }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+            {
+                // A component the process may not inspect cannot be read through either, so the
+                // tool's own file access reports the error.
+                return false;
+            }
         }
 
         return false;
