@@ -67,8 +67,15 @@ public static class ConfigureCommand
                 catch (OperationCanceledException) when (timeout.IsCancellationRequested) { break; }
                 receivedRequest = true;
                 using (client)
-                if (await HandleRequestAsync(client, token, controlPlane, fetchWebAppBaseUrl ?? FetchWebAppBaseUrlAsync, error, completedSubmission, timeout.Token).ConfigureAwait(false))
-                { completedSubmission = true; timeout.CancelAfter(CompletionDrainTimeout); }
+                try
+                {
+                    if (await HandleRequestAsync(client, token, controlPlane, fetchWebAppBaseUrl ?? FetchWebAppBaseUrlAsync, error, completedSubmission, timeout.Token).ConfigureAwait(false))
+                    { completedSubmission = true; timeout.CancelAfter(CompletionDrainTimeout); }
+                }
+                // A connection the browser resets is dropped and the next one served; one still open
+                // when the timeout fires ends the loop like an idle accept.
+                catch (IOException) { }
+                catch (OperationCanceledException) when (timeout.IsCancellationRequested) { break; }
             }
         }
         catch (SocketException ex)

@@ -71,11 +71,14 @@ public static class LocalAgentConfigFile
         // TryReadSessionOwnerEmail already fails soft to "unset".
         TryReadSessionOwnerEmail(out string? sessionOwnerEmail);
 
-        // Serialising the typed shape rewrites the whole file, so sections other than LocalAgent,
-        // including the SecretStore entry, are not carried over by this call.
-        WriteOwnerOnly(path, JsonSerializer.Serialize(
-            new ConfigFileShape(new LocalAgentSection(controlPlaneBaseUrl, organizationApiKey, nodeId, nodeName, sessionOwnerEmail)),
-            JsonOptions));
+        // Only the LocalAgent section is rewritten: the SecretStore entry and any other sections are
+        // carried over, and a file that cannot be read as a JSON object is replaced.
+        Dictionary<string, JsonElement> whole = [];
+        try { whole = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path)) ?? []; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        whole[nameof(ConfigFileShape.LocalAgent)] = JsonSerializer.SerializeToElement(
+            new LocalAgentSection(controlPlaneBaseUrl, organizationApiKey, nodeId, nodeName, sessionOwnerEmail));
+        WriteOwnerOnly(path, JsonSerializer.Serialize(whole, JsonOptions));
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ internal sealed partial class ControlPlaneCredentialResolver : AgentOrchestrator
             { LogCentralMalformed(_logger, claimed.ExecutionId); return new CentralFetch(null, false); }
             return new CentralFetch(AgentOrchestrator.Application.Abstractions.CredentialMaterial.FromEnvironmentOverrides(kind, body.EnvironmentVariables), false);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TimeoutException or ControlPlaneException or TaskCanceledException or OperationCanceledException or IOException or InvalidOperationException or System.Text.Json.JsonException or ArgumentException or FormatException or KeyNotFoundException)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested && ex is HttpRequestException or TimeoutException or ControlPlaneException or TaskCanceledException or OperationCanceledException or IOException or InvalidOperationException or System.Text.Json.JsonException or ArgumentException or FormatException or KeyNotFoundException)
         { LogCentralUnreachable(_logger, ex); return new CentralFetch(null, false); }
     }
 

@@ -77,7 +77,7 @@ public static class SetupCommand
             return 1;
         }
 
-        // Read before the write, which replaces the whole file: after the write it could only ever read back the value this run just set.
+        // Read before the write, which replaces the whole LocalAgent section: after the write it could only ever read back the value this run just set.
         var ownerWasReadable = LocalAgentConfigFile.TryReadSessionOwnerEmail(out var sessionOwnerEmail);
         try
         {

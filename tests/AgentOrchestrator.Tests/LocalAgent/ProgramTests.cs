@@ -104,6 +104,26 @@ public sealed class ProgramTests : IDisposable
         Assert.Contains("team-claude", secrets);
         Assert.Contains("\"ANTHROPIC_API_KEY\": \"sk-test-key\"", secrets);
         Assert.Contains(LocalAgentSecretsFile.Path, File.ReadAllText(LocalAgentConfigFile.Path));
+        Assert.Equal(0, await Setup());
+        Assert.Contains(LocalAgentSecretsFile.Path, File.ReadAllText(LocalAgentConfigFile.Path));
+    }
+
+    [Fact]
+    public async Task Configure_serves_past_a_reset_connection_and_times_out_past_an_idle_one()
+    {
+        using var reset = new TcpClient { LingerState = new LingerOption(true, 0) };
+        using var idle = new TcpClient();
+        var result = await ConfigureCommand.RunAsync(new LocalAgentOptions { ControlPlaneBaseUrl = "http://127.0.0.1:9" },
+            _output, _error, TimeSpan.FromMilliseconds(300), openBrowser: _ => { }, onBound: endpoint =>
+            {
+                reset.Connect(endpoint);
+                reset.GetStream().Write("GET /?tok"u8);
+                reset.Close();
+                idle.Connect(endpoint);
+            });
+
+        Assert.Equal(1, result);
+        Assert.Contains("timed out before an API key was saved", _error.ToString());
     }
 
     [Fact]
