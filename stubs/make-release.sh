@@ -7,7 +7,7 @@ set -euo pipefail
 version=${1:?usage: make-release.sh <version> <dir>} dir=${2:?usage: make-release.sh <version> <dir>}
 mkdir -p "$dir" && dir=$(cd "$dir" && pwd)
 rid=$(dotnet --info | awk '$1 == "RID:" { print $2; exit }')
-dotnet publish "$(dirname "$0")/../004_AgentOrchestratorLocalAgent" -c Release -r "$rid" -p:PublishSingleFile=true \
+dotnet publish "$(dirname "$0")/../src/AgentOrchestrator.LocalAgent" -c Release -r "$rid" -p:PublishSingleFile=true \
   --self-contained false -p:Version="$version" -o "$dir/publish-$version" -nologo -v q -clp:ErrorsOnly
 archive="$dir/ao-local-agent-$version-$rid.tar.gz"
 tar -czf "$archive" -C "$dir/publish-$version" ao-local-agent

@@ -13,7 +13,7 @@ if curl -s $cp >/dev/null || curl -s $ms >/dev/null; then echo "127.0.0.1:5100 o
 dotnet build AgentOrchestrator.slnx -nologo -v q -clp:ErrorsOnly
 bash stubs/install-clis.sh
 export PATH="$root/stubs/.cli/bin:$root/stubs:$PATH"
-agent="$root/004_AgentOrchestratorLocalAgent/bin/Debug/net10.0/ao-local-agent"
+agent="$root/src/AgentOrchestrator.LocalAgent/bin/Debug/net10.0/ao-local-agent"
 
 # A local repository to clone, and the executions the stand-in Control Plane hands out.
 git init -q -b main "$tmp/repo" && echo "# demo" >"$tmp/repo/README.md"
