@@ -19,5 +19,5 @@ public sealed record WorkflowVisitResponse(
     string TaskTitle,
     string ExecutionStatus,
     ExecutionResultResponse Result,
-    WorkflowVisitContinuationResponse Continuation = null
+    WorkflowVisitContinuationResponse? Continuation = null
 );
