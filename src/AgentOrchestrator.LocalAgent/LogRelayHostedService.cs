@@ -86,9 +86,9 @@ public sealed partial class LogRelayHostedService(
     {
         var (drained, droppedFromBuffer) = _buffer.DrainAll();
         // Keeps the newest 200. Example: 260 drained sends the last 200 and counts 60 as trimmed.
-        var batch = drained.Count <= 200
+        var batch = drained.Count <= RelayLogEntriesLimits.MaxEntriesPerBatch
             ? drained
-            : drained.Skip(drained.Count - 200).ToArray();
+            : drained.Skip(drained.Count - RelayLogEntriesLimits.MaxEntriesPerBatch).ToArray();
 
         // Entries cut from the drained run by the per-request cap were observed too: they
         // count toward this batch's drops, so a cap cut is never silent.

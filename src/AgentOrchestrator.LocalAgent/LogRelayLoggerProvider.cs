@@ -64,11 +64,11 @@ public sealed class LogRelayLoggerProvider(LogRelayBuffer buffer, LogRelayOption
 
             // Only the exception's type name and message are kept, not the stack trace.
             var composed = exception is null ? message : $"{message} {exception.GetType().Name}: {exception.Message}";
-            if (composed.Length > 4000)
+            if (composed.Length > RelayLogEntriesLimits.MaxMessageLength)
             {
                 // Example: a 5000-character message keeps its first 4000 characters plus the
                 // marker, without splitting a surrogate pair.
-                composed = SurrogateSafeText.Truncate(composed, 4000) + " …[truncated]";
+                composed = SurrogateSafeText.Truncate(composed, RelayLogEntriesLimits.MaxMessageLength) + " …[truncated]";
             }
 
             buffer.Enqueue(new RelayedLogEntry(DateTimeOffset.UtcNow, logLevel.ToString(), composed));
