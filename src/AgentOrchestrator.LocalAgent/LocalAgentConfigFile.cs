@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using AgentOrchestrator.Domain.Executions;
 
 namespace AgentOrchestrator.LocalAgent;
 
@@ -255,7 +256,7 @@ public static class LocalAgentConfigFile
             string? nodeName = section?.NodeName?.Trim();
             // A name is reported only when its trimmed length is 1 to 200 characters; anything
             // longer is reported as unknown rather than cut short.
-            return (nodeId, !string.IsNullOrEmpty(nodeName) && nodeName.Length <= 200 ? nodeName : null);
+            return (nodeId, !string.IsNullOrEmpty(nodeName) && nodeName.Length <= ExecutionNode.MaxNameLength ? nodeName : null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using AgentOrchestrator.Contracts.Identity;
+using AgentOrchestrator.Domain.Executions;
 using Microsoft.Extensions.Options;
 
 namespace AgentOrchestrator.LocalAgent;
@@ -76,10 +77,10 @@ public sealed class LocalAgentOptions
         // empty.
         return !string.IsNullOrWhiteSpace(NodeId)
             && !string.IsNullOrWhiteSpace(NodeName)
-            && NodeName.Trim().Length <= 200
+            && NodeName.Trim().Length <= ExecutionNode.MaxNameLength
             && Guid.TryParse(NodeId, out nodeId)
             && nodeId != Guid.Empty
-            && (nodeName = NodeName.Trim()).Length <= 200;
+            && (nodeName = NodeName.Trim()).Length <= ExecutionNode.MaxNameLength;
     }
 
     /// <summary>
@@ -127,7 +128,7 @@ public sealed class LocalAgentOptions
         {
             problems.Add(
                 $"LocalAgent__OrganizationApiKey does not look like a key: it should start with " +
-                $"'ao_' and be 79 " +
+                $"'{OrganizationApiKeyFormat.Prefix}' and be {OrganizationApiKeyFormat.Length} " +
                 "characters long. Copy it again from where it was shown; it is only displayed once.");
         }
 
@@ -151,7 +152,7 @@ public sealed class LocalAgentOptions
 
         // The limit is measured after trimming, matching TryGetNodeIdentity, so surrounding spaces
         // do not count toward the 200.
-        if (hasNodeName && NodeName!.Trim().Length > 200)
+        if (hasNodeName && NodeName!.Trim().Length > ExecutionNode.MaxNameLength)
         {
             problems.Add("LocalAgent__NodeName must be at most 200 characters.");
         }

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using AgentOrchestrator.Application.Abstractions;
 using AgentOrchestrator.Contracts.LocalAgents;
+using AgentOrchestrator.Domain.Executions;
 using AgentOrchestrator.ExecutionPlane.Agents.Capabilities;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -98,7 +99,7 @@ public sealed partial class NodeCapabilityReportingHostedService : BackgroundSer
                         nodeName,
                         snapshot.AgentKeys.ToArray(),
                         snapshot.AuthKinds.Count == 0 ? null : new Dictionary<string, string>(snapshot.AuthKinds),
-                        1,
+                        ExecutionNode.CurrentResultProtocolVersion,
                         _activeComplianceOverrides,
                         // Null when this machine has not declared an owner; never sends the empty string.
                         string.IsNullOrWhiteSpace(_agentOptions.SessionOwnerEmail)
