@@ -105,12 +105,11 @@ public static class UpdateCommand
             return 1;
         }
 
-        string? current = currentVersion;
         // Versions are compared by exact ordinal string equality, so any difference, including
         // case, counts as an update. A null current version never matches and always proceeds.
-        if (current is not null && string.Equals(current, manifest.Version, StringComparison.Ordinal))
+        if (currentVersion is not null && string.Equals(currentVersion, manifest.Version, StringComparison.Ordinal))
         {
-            output.WriteLine($"Already running the latest version ({current}).");
+            output.WriteLine($"Already running the latest version ({currentVersion}).");
             return 0;
         }
 
