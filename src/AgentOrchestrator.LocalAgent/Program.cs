@@ -77,7 +77,7 @@ internal sealed partial class ControlPlaneCredentialResolver : AgentOrchestrator
             // back to local.
             if (response.StatusCode is System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Conflict)
             {
-                LogCentralUnavailable(_logger, (int)response.StatusCode, claimed.ExecutionId);
+                LogCentralRefused(_logger, (int)response.StatusCode, claimed.ExecutionId);
                 return new CentralFetch(null, true);
             }
             if (response is not { IsSuccessStatusCode: true })
@@ -101,7 +101,7 @@ internal sealed partial class ControlPlaneCredentialResolver : AgentOrchestrator
     private readonly record struct CentralFetch(AgentOrchestrator.Application.Abstractions.CredentialMaterial? Material, bool OwnershipRefused);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Control Plane refused the credential for execution {ExecutionId} with status {StatusCode}. 403/409 mean this agent does not hold the lease and the execution fails; anything else falls back to a locally stored key.")]
-    private static partial void LogCentralUnavailable(ILogger logger, int statusCode, Guid executionId);
+    private static partial void LogCentralRefused(ILogger logger, int statusCode, Guid executionId);
     [LoggerMessage(Level = LogLevel.Warning, Message = "Control Plane returned an unusable credential payload for execution {ExecutionId}; falling back to local.")]
     private static partial void LogCentralMalformed(ILogger logger, Guid executionId);
     [LoggerMessage(Level = LogLevel.Warning, Message = "Control Plane could not be reached for a credential; falling back to local.")]
