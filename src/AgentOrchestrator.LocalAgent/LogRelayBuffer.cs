@@ -4,7 +4,7 @@ namespace AgentOrchestrator.LocalAgent;
 
 /// <summary>
 /// A bounded, drop-oldest buffer between this machine's logging pipeline and the periodic
-/// relay to the Control Plane (plans/machine-log-relay.md).
+/// relay to the Control Plane.
 /// </summary>
 /// <remarks>
 /// <para>Enqueue runs on whatever thread logs, so the lock is a plain

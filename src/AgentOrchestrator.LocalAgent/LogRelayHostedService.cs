@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 namespace AgentOrchestrator.LocalAgent;
 
 /// <summary>
-/// The drain-and-post loop of local-agent log relay (plans/machine-log-relay.md): on start
+/// The drain-and-post loop of local-agent log relay: on start
 /// and then on each tick, takes everything buffered locally -- capped at the server's
 /// per-request limit, the excess counted as dropped -- and POSTs it, with this machine's
 /// local overflow count, to the Control Plane. A failed POST is not retried: its entries
@@ -15,7 +15,7 @@ namespace AgentOrchestrator.LocalAgent;
 /// relay failure, so a Control Plane outage cannot fault the host.
 /// </summary>
 /// <remarks>
-/// <para>On shutdown (plans/run-logs-query-ux.md): flushes whatever is still buffered with
+/// <para>On shutdown: flushes whatever is still buffered with
 /// a short bounded timeout, so a machine stopping inside one flush interval still lands its
 /// tail end. Because a failed POST counts its entries as dropped rather than retrying them,
 /// relay is never ingested twice and shutdown cannot hang past the timeout.</para>

@@ -6,7 +6,7 @@ namespace AgentOrchestrator.LocalAgent;
 
 /// <summary>
 /// Tees the host's own log output into the local <see cref="LogRelayBuffer"/> for relay to
-/// the Control Plane (plans/machine-log-relay.md). Independent of the console/EventLog
+/// the Control Plane. Independent of the console/EventLog
 /// providers: it exists to make per-machine logs visible in the hosted dashboard, not to
 /// replace local logging. Enqueue-only on the hot path -- the relay's POST runs elsewhere.
 /// </summary>

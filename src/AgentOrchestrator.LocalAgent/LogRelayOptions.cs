@@ -3,8 +3,8 @@ using Microsoft.Extensions.Logging;
 namespace AgentOrchestrator.LocalAgent;
 
 /// <summary>
-/// Settings for relaying this machine's own log output to the Control Plane
-/// (<c>plans/machine-log-relay.md</c>). Relay is a deliberate infrastructure stream, not
+/// Settings for relaying this machine's own log output to the Control Plane.
+/// Relay is a deliberate infrastructure stream, not
 /// health telemetry: the host tees its log records into a bounded in-memory buffer which
 /// a background loop drains into batches for <c>POST /api/nodes/{nodeId:guid}/logs</c>.
 /// Logs never ride the utilization report or the command results.
