@@ -7,7 +7,7 @@ namespace AgentOrchestrator.Domain.Workflows;
 /// <remarks>
 ///     A run holds one <see cref="WorkflowStepRun" /> per step visit.
 /// </remarks>
-public sealed class WorkflowRun : global::AgentOrchestrator.Domain.Common.Entity
+public sealed class WorkflowRun : Entity
 {
     /// <summary>
     /// Private so that runs are created only through Start, which enforces the root, parent and

@@ -6,7 +6,7 @@ namespace AgentOrchestrator.Domain.Workflows;
 /// <remarks>
 ///     Exactly one target kind per step.
 /// </remarks>
-public sealed class WorkflowStep : global::AgentOrchestrator.Domain.Common.Entity
+public sealed class WorkflowStep : Entity
 {
     /// <summary>
     /// Length limits apply to trimmed text, so surrounding whitespace never counts.

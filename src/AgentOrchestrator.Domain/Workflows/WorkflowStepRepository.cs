@@ -3,7 +3,7 @@ using AgentOrchestrator.Domain.Common;
 namespace AgentOrchestrator.Domain.Workflows;
 
 /// <summary>One selected repository on a workflow task step revision.</summary>
-public sealed class WorkflowStepRepository : global::AgentOrchestrator.Domain.Common.Entity
+public sealed class WorkflowStepRepository : Entity
 {
     private WorkflowStepRepository() { }
 

@@ -8,7 +8,7 @@ namespace AgentOrchestrator.Domain.Workflows;
 ///     The inbound context is a frozen <see cref="WorkflowStepContext" /> value resolved
 ///     before creation; oversized values are truncated by that value type.
 /// </remarks>
-public sealed class WorkflowStepRun : global::AgentOrchestrator.Domain.Common.Entity
+public sealed class WorkflowStepRun : Entity
 {
     /// <summary>Combined StepRun root-input cap, counted in UTF-8 bytes.</summary>
     public const int MaxRootInputUtf8Bytes = 32_768;

@@ -7,7 +7,7 @@ namespace AgentOrchestrator.Domain.Workflows;
 ///     A no-enabled-edge finalization records <c>SelectedEdgeId</c> and
 ///     <c>SuccessorWorkflowStepRunId</c> as null.
 /// </remarks>
-public sealed class WorkflowTransition : global::AgentOrchestrator.Domain.Common.Entity
+public sealed class WorkflowTransition : Entity
 {
     private WorkflowTransition() { }
 
