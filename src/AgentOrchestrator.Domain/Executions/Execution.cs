@@ -2,7 +2,7 @@ using AgentOrchestrator.Domain.Common;
 
 namespace AgentOrchestrator.Domain.Executions;
 
-public sealed partial class Execution : Entity
+public sealed class Execution : Entity
 {
     /// <summary>
     /// Bound applied after trimming; a longer reported session id is dropped to null rather than
