@@ -184,44 +184,44 @@ public sealed class Execution : Entity
         return execution;
     }
 
-    public Common.Result AssignAgentResource(Guid agentResourceId)
+    public Result AssignAgentResource(Guid agentResourceId)
     {
         if (agentResourceId == Guid.Empty)
         {
-            return Common.Result.Failure(DomainError.Validation("AgentResourceId is required."));
+            return Result.Failure(DomainError.Validation("AgentResourceId is required."));
         }
 
         // The resource can only change before work starts; reassigning the same id is an
         // idempotent success.
         if (Status is not (ExecutionStatus.Pending or ExecutionStatus.Queued))
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot assign AgentResource in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot assign AgentResource in status '{Status}'."));
         }
 
         if (AgentResourceId is Guid existing && existing != agentResourceId)
         {
-            return Common.Result.Failure(DomainError.Conflict("Execution already has a different AgentResourceId."));
+            return Result.Failure(DomainError.Conflict("Execution already has a different AgentResourceId."));
         }
 
         AgentResourceId = agentResourceId;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
     /// Unlike AssignAgentResource, this succeeds even when no resource is assigned.
     /// </summary>
-    public Common.Result ClearAgentResourceAssignment()
+    public Result ClearAgentResourceAssignment()
     {
         if (Status is not (ExecutionStatus.Pending or ExecutionStatus.Queued))
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot clear AgentResource in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot clear AgentResource in status '{Status}'."));
         }
 
         AgentResourceId = null;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
-    public Common.Result AssignWorkspace(Workspace workspace)
+    public Result AssignWorkspace(Workspace workspace)
     {
         ArgumentNullException.ThrowIfNull(workspace);
 
@@ -229,16 +229,16 @@ public sealed class Execution : Entity
         // that conflict first.
         if (workspace.ExecutionId != Id)
         {
-            return Common.Result.Failure(DomainError.Conflict("Workspace belongs to a different execution."));
+            return Result.Failure(DomainError.Conflict("Workspace belongs to a different execution."));
         }
 
         if (Workspace is not null)
         {
-            return Common.Result.Failure(DomainError.Conflict("Execution already has a workspace."));
+            return Result.Failure(DomainError.Conflict("Execution already has a workspace."));
         }
 
         Workspace = workspace;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
@@ -252,43 +252,43 @@ public sealed class Execution : Entity
     /// <summary>
     /// Queued to Queued is allowed, so repeated queueing is harmless.
     /// </summary>
-    public Common.Result MarkQueued()
+    public Result MarkQueued()
     {
         if (Status is not (ExecutionStatus.Pending or ExecutionStatus.Queued))
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot queue execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot queue execution in status '{Status}'."));
         }
 
         Status = ExecutionStatus.Queued;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
     /// Preparing requires an assigned AgentResource; Pending can skip Queued.
     /// </summary>
-    public Common.Result MarkPreparing()
+    public Result MarkPreparing()
     {
         if (Status is not (ExecutionStatus.Pending or ExecutionStatus.Queued))
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot prepare execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot prepare execution in status '{Status}'."));
         }
 
         if (AgentResourceId is null)
         {
-            return Common.Result.Failure(DomainError.Conflict("Cannot prepare execution before an AgentResource is assigned."));
+            return Result.Failure(DomainError.Conflict("Cannot prepare execution before an AgentResource is assigned."));
         }
 
         Status = ExecutionStatus.Preparing;
         // ??= keeps the first anchor, so time spent preparing counts toward the attempt.
         AttemptStartedAt ??= DateTimeOffset.UtcNow;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
-    public Common.Result MarkStarted()
+    public Result MarkStarted()
     {
         if (Status != ExecutionStatus.Preparing)
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot start execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot start execution in status '{Status}'."));
         }
 
         Status = ExecutionStatus.Running;
@@ -296,34 +296,34 @@ public sealed class Execution : Entity
         // A run handed straight to an agent (no pooled workspace preparation) still
         // has worked-on time; anchor it at the start.
         AttemptStartedAt ??= DateTimeOffset.UtcNow;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
-    public Common.Result MarkSucceeded(ExecutionResultSnapshot? resultSnapshot = null)
+    public Result MarkSucceeded(ExecutionResultSnapshot? resultSnapshot = null)
     {
         if (Status != ExecutionStatus.Running)
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot succeed execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot succeed execution in status '{Status}'."));
         }
 
         Status = ExecutionStatus.Succeeded;
         CompletedAt = DateTimeOffset.UtcNow;
         AccumulateAgentTime();
         ResultSnapshot = resultSnapshot;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
     /// Any non-terminal status can fail, and so can an already Failed execution. Re-failing
     /// overwrites the reason and CompletedAt and adds the interval to the total a second time.
     /// </summary>
-    public Common.Result MarkFailed(string reason, ExecutionResultSnapshot? resultSnapshot = null)
+    public Result MarkFailed(string reason, ExecutionResultSnapshot? resultSnapshot = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(reason);
 
         if (Status is ExecutionStatus.Succeeded or ExecutionStatus.Cancelled or ExecutionStatus.TimedOut)
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot fail execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot fail execution in status '{Status}'."));
         }
 
         Status = ExecutionStatus.Failed;
@@ -331,25 +331,25 @@ public sealed class Execution : Entity
         CompletedAt = DateTimeOffset.UtcNow;
         AccumulateAgentTime();
         ResultSnapshot = resultSnapshot;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
     /// Cancelled to Cancelled is not rejected, so a repeat cancel adds the interval to the total
     /// again.
     /// </summary>
-    public Common.Result MarkCancelled(ExecutionResultSnapshot? resultSnapshot = null)
+    public Result MarkCancelled(ExecutionResultSnapshot? resultSnapshot = null)
     {
         if (Status is ExecutionStatus.Succeeded or ExecutionStatus.Failed or ExecutionStatus.TimedOut)
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot cancel execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot cancel execution in status '{Status}'."));
         }
 
         Status = ExecutionStatus.Cancelled;
         CompletedAt = DateTimeOffset.UtcNow;
         AccumulateAgentTime();
         ResultSnapshot = resultSnapshot;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
@@ -358,11 +358,11 @@ public sealed class Execution : Entity
     /// from ordinary runtime failures. Rejects transitions out of the other terminal
     /// statuses with <see cref="DomainError.Conflict"/>.
     /// </summary>
-    public Common.Result MarkTimedOut(string? reason = null, ExecutionResultSnapshot? resultSnapshot = null)
+    public Result MarkTimedOut(string? reason = null, ExecutionResultSnapshot? resultSnapshot = null)
     {
         if (Status is ExecutionStatus.Succeeded or ExecutionStatus.Failed or ExecutionStatus.Cancelled)
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot time out execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot time out execution in status '{Status}'."));
         }
 
         Status = ExecutionStatus.TimedOut;
@@ -370,7 +370,7 @@ public sealed class Execution : Entity
         CompletedAt = DateTimeOffset.UtcNow;
         AccumulateAgentTime();
         ResultSnapshot = resultSnapshot;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
@@ -414,11 +414,11 @@ public sealed class Execution : Entity
     /// Only Failed or TimedOut can be retried. AccumulatedAgentSeconds and FailureReason survive,
     /// while per-attempt state is reset so the next attempt starts cold and unpinned.
     /// </summary>
-    public Common.Result RequeueForRetry(DateTimeOffset? nextAttemptAt)
+    public Result RequeueForRetry(DateTimeOffset? nextAttemptAt)
     {
         if (Status is not (ExecutionStatus.Failed or ExecutionStatus.TimedOut))
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot retry execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot retry execution in status '{Status}'."));
         }
 
         Status = ExecutionStatus.Pending;
@@ -442,20 +442,20 @@ public sealed class Execution : Entity
         ResumeFromAgentKey = null;
         RequiredExecutionNodeId = null;
         ResultSnapshot = null;
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
     /// ??= keeps the first timestamp, so repeat dead-lettering is an idempotent success.
     /// </summary>
-    public Common.Result MarkDeadLettered(DateTimeOffset deadLetteredAt)
+    public Result MarkDeadLettered(DateTimeOffset deadLetteredAt)
     {
         if (Status is not (ExecutionStatus.Failed or ExecutionStatus.TimedOut))
         {
-            return Common.Result.Failure(DomainError.Conflict($"Cannot dead-letter execution in status '{Status}'."));
+            return Result.Failure(DomainError.Conflict($"Cannot dead-letter execution in status '{Status}'."));
         }
 
         DeadLetteredAt ??= deadLetteredAt;
-        return Common.Result.Success();
+        return Result.Success();
     }
 }

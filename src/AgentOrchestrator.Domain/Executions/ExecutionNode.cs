@@ -153,7 +153,7 @@ public sealed class ExecutionNode : Entity
         SessionOwnerUserId = resolvedUserId;
     }
 
-    public Common.Result ReportCapabilities(IEnumerable<string> agentKeys)
+    public Result ReportCapabilities(IEnumerable<string> agentKeys)
     {
         return ReportCapabilities(agentKeys, authKinds: null);
     }
@@ -165,7 +165,7 @@ public sealed class ExecutionNode : Entity
     /// <paramref name="agentKeys"/> and whose value is one of those modes are
     /// stored — anything else is dropped rather than failing the heartbeat.
     /// </summary>
-    public Common.Result ReportCapabilities(
+    public Result ReportCapabilities(
         IEnumerable<string> agentKeys,
         IReadOnlyDictionary<string, string>? authKinds,
         int? resultProtocolVersion = null,
@@ -182,13 +182,13 @@ public sealed class ExecutionNode : Entity
             // One bad key rejects the whole report, and nothing is changed.
             if (string.IsNullOrWhiteSpace(key))
             {
-                return Common.Result.Failure(DomainError.Validation("Agent keys must be non-empty."));
+                return Result.Failure(DomainError.Validation("Agent keys must be non-empty."));
             }
 
             var trimmed = key.Trim();
             if (trimmed.Length > MaxAgentKeyLength)
             {
-                return Common.Result.Failure(DomainError.Validation(
+                return Result.Failure(DomainError.Validation(
                     $"Agent keys must be at most {MaxAgentKeyLength} characters."));
             }
 
@@ -200,7 +200,7 @@ public sealed class ExecutionNode : Entity
         // configured agents.
         if (validated.Count > MaxReportedAgentKeys)
         {
-            return Common.Result.Failure(DomainError.Validation(
+            return Result.Failure(DomainError.Validation(
                 $"A capability report may name at most {MaxReportedAgentKeys} agents."));
         }
 
@@ -232,7 +232,7 @@ public sealed class ExecutionNode : Entity
         // passes, so a failed report leaves the node unchanged.
         if (resultProtocolVersion is < 0)
         {
-            return Common.Result.Failure(DomainError.Validation(
+            return Result.Failure(DomainError.Validation(
                 "ResultProtocolVersion must not be negative."));
         }
 
@@ -244,7 +244,7 @@ public sealed class ExecutionNode : Entity
             normalizedVersion = agentVersion.Trim();
             if (normalizedVersion.Length > MaxAgentVersionLength)
             {
-                return Common.Result.Failure(DomainError.Validation(
+                return Result.Failure(DomainError.Validation(
                     $"AgentVersion must be at most {MaxAgentVersionLength} characters."));
             }
         }
@@ -282,7 +282,7 @@ public sealed class ExecutionNode : Entity
         ReportedResultProtocolVersion = resultProtocolVersion;
         CapabilitiesReportedAt = DateTimeOffset.UtcNow;
 
-        return Common.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
