@@ -77,7 +77,7 @@ public sealed class WorkflowRun : Entity
         }
 
         // The nesting limit is fixed at 8 levels, so a depth-9 sub-workflow start throws here.
-        if (depth < 1 || depth > 8)
+        if (depth < 1 || depth > WorkflowDraft.MaxNestedDepth)
         {
             throw new ArgumentException("Depth must be between 1 and 8.", nameof(depth));
         }
@@ -197,7 +197,7 @@ public sealed class WorkflowRun : Entity
     {
         // The budget caps the count at 1000; since the count starts at 1, 999 calls succeed before
         // this fails.
-        if (RootTreeVisitCount >= 1000)
+        if (RootTreeVisitCount >= WorkflowRevision.MaxRootTreeVisits)
         {
             return Result.Failure(DomainError.Conflict("The root execution tree's visit budget is exhausted."));
         }
