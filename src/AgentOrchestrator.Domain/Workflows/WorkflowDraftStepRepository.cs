@@ -4,7 +4,7 @@ namespace AgentOrchestrator.Domain.Workflows;
 
 /// <summary>
 /// A repository a human requests for one draft step, consumed by <see cref="WorkflowRevision.Create"/> into
-/// the owned <see cref="WorkflowRepositoryLink"/> snapshot copied during the same authoring commit.
+/// the owned <see cref="WorkflowStepRepository"/> snapshot copied during the same authoring commit.
 /// </summary>
 public sealed class WorkflowDraftStepRepository : Entity
 {
