@@ -512,10 +512,10 @@ public sealed class WorkflowDraft : Entity
             return Result.Failure<WorkflowRevision>(continuationError);
         }
 
-        var nestedTargetError = ValidateNestedTargets(workflowId, projectId, nestedClosure);
-        if (nestedTargetError.IsFailure)
+        var nestedTargetResult = ValidateNestedTargets(workflowId, projectId, nestedClosure);
+        if (nestedTargetResult.IsFailure)
         {
-            return Result.Failure<WorkflowRevision>(nestedTargetError.Error);
+            return Result.Failure<WorkflowRevision>(nestedTargetResult.Error);
         }
 
         // The revision records the Version it was published from. Bumping Version afterwards means
