@@ -256,15 +256,15 @@ public sealed class AgentResource : Entity
         return Result.Success();
     }
 
-    /// <summary>The credential-reference id, if this resource's secret is platform-managed (ADR-057/058/059, #251 partA).</summary>
+    /// <summary>The credential-reference id, if this resource's secret is platform-managed (ADR-057/058/059).</summary>
     public void AssignCredentialReference(string credentialReferenceId)
         => CredentialReferenceId = NormalizeCredentialReference(credentialReferenceId) is { } normalized
             ? normalized
             : throw new ArgumentException("CredentialReferenceId is required.", nameof(credentialReferenceId));
 
     /// <summary>
-    /// Clear the credential-reference id (ADR-057/058/059, #279 — prerequisite for secret rotation).
-    /// Restores the pre-#251 null state so the workspace provisioner's legacy inline-secret branch
+    /// Clear the credential-reference id (ADR-057/058/059 — prerequisite for secret rotation).
+    /// Restores the earlier null state so the workspace provisioner's legacy inline-secret branch
     /// can re-engage. Callers must verify no CredentialRotation for this reference id is incomplete
     /// before calling — clearing it while platform-managed material is still present would strand
     /// the pooled host install on stale content.
@@ -281,7 +281,7 @@ public sealed class AgentResource : Entity
     /// <summary>
     /// Control-plane rate-limit envelope for this resource: the resource is de-prioritized (not offline,
     /// not disabled) while <see cref="RateLimitedUntil"/> is in the future. Circuit is control-plane state,
-    /// distinct from ResourceAllocation (ADR-039 resource-generic; #310 edit window).
+    /// distinct from ResourceAllocation (ADR-039 resource-generic).
     /// </summary>
     public DateTimeOffset? RateLimitedUntil { get; private set; }
 

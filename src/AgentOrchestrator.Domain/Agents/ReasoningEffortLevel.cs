@@ -24,7 +24,7 @@ public static class ReasoningEffortLevel
     public static readonly IReadOnlyList<string> All = [Minimal, Low, Medium, High];
 
     /// <summary>
-    /// Convention for .NET predicates (#481, ADR-048 §5): <c>IsRecognized</c>, never <c>Is</c>.
+    /// Convention for .NET predicates (ADR-048 §5): <c>IsRecognized</c>, never <c>Is</c>.
     /// With a <c>using static … ReasoningEffortLevel</c>, a bare <c>Is(x)</c> is
     /// indistinguishable from <c>x is …</c> pattern matching at the call site and fails with an
     /// opaque wrong-argument-count diagnostic rather than a one-line definition clash.

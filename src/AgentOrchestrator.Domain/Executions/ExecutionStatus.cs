@@ -14,7 +14,7 @@ public enum ExecutionStatus
     Cancelled = 5,
     TimedOut = 6,
     /// <summary>
-    /// Intermediate state between Queued and Running (ADR-021 phase 4) — a local worker has
+    /// Intermediate state between Queued and Running (ADR-021) — a local worker has
     /// claimed the execution and is provisioning the workspace clone. Like Queued/Running, this
     /// state does NOT exempt the execution from the deadline policy, so a worker crashing
     /// mid-provision still flips to TimedOut at the absolute deadline.

@@ -1,7 +1,7 @@
 namespace AgentOrchestrator.Domain.Workflows;
 
 /// <summary>
-/// What a paused workflow step needs from a human (ADR-008 §10, RFC-005 §3.2, #306).
+/// What a paused workflow step needs from a human (ADR-008 §10, RFC-005 §3.2).
 /// Values stay in declaration order — never reorder, only append.
 /// </summary>
 public enum HumanStepKind

@@ -7,7 +7,7 @@ namespace AgentOrchestrator.Domain.Workflows;
 /// The mutable working copy of a Workflow's graph (ADR-0037). Steps and edges live in this aggregate rather than as
 /// their own tables; publishing a Draft produces an immutable WorkflowRevision and leaves the Draft available for
 /// further edits (ADR-0028). Version is bumped on every structural change so a publish can optimistically reject a
-/// Draft that changed under it (item 5).
+/// Draft that changed under it.
 /// </summary>
 public sealed class WorkflowDraft : Entity
 {
@@ -415,7 +415,7 @@ public sealed class WorkflowDraft : Entity
     };
 
     /// <summary>
-    /// Publish-time validation (item 5): unreachable steps; edges that point outside the Workflow; a cycle edge
+    /// Publish-time validation: unreachable steps; edges that point outside the Workflow; a cycle edge
     /// missing a bounded MaxTraversals; any Step with more than one outgoing edge on the same Outcome;
     /// cross-Project or unresolvable nested Workflow targets (per <paramref name="nestedClosure"/>, which Guid ->
     /// ChildRevisionIds the caller resolved for every entry-step's closure); nested depth beyond
@@ -604,7 +604,7 @@ public sealed class WorkflowDraft : Entity
     }
 
     /// <summary>
-    /// ADR-0054/item 30: a Human step's shape -- a kind from the Domain's own HumanStepKind set, a non-blank Prompt,
+    /// ADR-0054: a Human step's shape -- a kind from the Domain's own HumanStepKind set, a non-blank Prompt,
     /// a ResponseWindow in the allowed range, and no agent fields. Whether the kind is implemented is the
     /// Application's concern, not the Domain's.
     /// </summary>

@@ -51,7 +51,7 @@ public sealed class WorkflowDraftStep : Entity
 
     /// <summary>
     /// For a <see cref="WorkflowStepTargetKind.Human"/> step: the specific kind of structured input it's
-    /// asking for (an RFC:33/55 C3) — null for any other <see cref="TargetKind"/>. Nothing outside a human
+    /// asking for (RFC:33/55) — null for any other <see cref="TargetKind"/>. Nothing outside a human
     /// step should read this.
     /// </summary>
     public HumanStepKind? HumanKind { get; private set; }

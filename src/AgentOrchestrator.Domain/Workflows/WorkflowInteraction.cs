@@ -3,7 +3,7 @@ using AgentOrchestrator.Domain.Common;
 namespace AgentOrchestrator.Domain.Workflows;
 
 /// <summary>
-/// The structured-input request a workflow step has put to a human (RFC:33/55 — C3) — the single shared
+/// The structured-input request a workflow step has put to a human (RFC:33/55) — the single shared
 /// primitive for both a workflow's own scheduled human step and an agent's mid-session ask, dispatched on
 /// <see cref="HumanStepKind"/>. One exchange = one answer; "ask a follow-up" is a new row, not a multi-turn
 /// chat.

@@ -7,13 +7,13 @@ namespace AgentOrchestrator.Domain.Workflows;
 /// running run is never affected by a later draft Save), produced once per <see cref="WorkflowDraft.Save"/>.
 /// The draft UI's rename-before-editing step edits <see cref="Workflow"/>, never any revision of it, so a
 /// run's audit trail (its <see cref="WorkflowStepRun"/>s and transcripts) stays attached to the revision —
-/// and therefore the instructions — it actually ran against (RFC:55 §7.2/§15.3 P4, and §7.4's archive rule —
+/// and therefore the instructions — it actually ran against (RFC:55 §7.2/§15.3, and §7.4's archive rule —
 /// archiving affects future editing only, never a frozen revision or an already-created run).
 /// </summary>
 public sealed class WorkflowRevision : Entity
 {
     /// <summary>
-    /// Bounds <see cref="WorkflowRun.AdvanceRoot"/>'s entry-step re-visit counting (RFC:55 Item 2 — Mechanism
+    /// Bounds <see cref="WorkflowRun.AdvanceRoot"/>'s entry-step re-visit counting (RFC:55 Mechanism
     /// A): caps how many times a run may re-enter its root/entry step, via looping outcome edges or Retry's
     /// non-traversal re-runs alike — two otherwise-untracked paths back into the same step.
     /// </summary>
@@ -32,7 +32,7 @@ public sealed class WorkflowRevision : Entity
     public required Guid WorkflowId { get; init; }
 
     /// <summary>
-    /// Per-workflow monotonic (RFC:55 P4) — matches this workflow's own <see cref="WorkflowDraft.Version"/>,
+    /// Per-workflow monotonic (RFC:55) — matches this workflow's own <see cref="WorkflowDraft.Version"/>,
     /// but assigned by its own per-workflow max-query (<c>OnRevisionCreated</c>), not by the draft: each
     /// workflow's revisions are a distinct history.
     /// </summary>
