@@ -13,7 +13,7 @@ namespace AgentOrchestrator.Domain.Workflows;
 public sealed class WorkflowRevision : Entity
 {
     /// <summary>
-    /// Bounds <see cref="WorkflowRun.AdvanceRoot"/>'s entry-step re-visit counting (RFC:55 Mechanism
+    /// Bounds <see cref="WorkflowRun.ConsumeRootTreeVisit"/>'s entry-step re-visit counting (RFC:55 Mechanism
     /// A): caps how many times a run may re-enter its root/entry step, via looping outcome edges or Retry's
     /// non-traversal re-runs alike — two otherwise-untracked paths back into the same step.
     /// </summary>
