@@ -82,10 +82,10 @@ public sealed class ClaudeCodeAgent
     /// short, while streamed output keeps more context.
     /// </summary>
     protected override string SanitizeErrorMessage(string message)
-        => ClaudeCodeOutcomeMapper.SanitizeDiagnostic(message, maxLength: 400);
+        => ClaudeCodeOutcomeMapper.SanitizeDiagnostic(message, maxLength: CliOutcome.MaxErrorLength);
 
     protected override string SanitizeStreamMessage(string message)
-        => ClaudeCodeOutcomeMapper.SanitizeDiagnostic(message, maxLength: 8_000);
+        => ClaudeCodeOutcomeMapper.SanitizeDiagnostic(message, maxLength: CliOutcome.MaxStreamLength);
 
     protected override void OnCapture(Guid executionId, CliExecutionRun<ClaudeCodeOutputParser, ClaudeCodeStreamEvent, ClaudeCodeStreamException> run, ProcessExecutionResult? processResult)
     {

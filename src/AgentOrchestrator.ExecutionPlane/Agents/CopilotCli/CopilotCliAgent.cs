@@ -62,10 +62,10 @@ public sealed class CopilotCliAgent
             lineLimitExceeded: parser.LineLimitExceeded);
 
     protected override string? SanitizeErrorMessage(string? message) =>
-        message is null ? null : CopilotCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: 400);
+        message is null ? null : CopilotCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: CliOutcome.MaxErrorLength);
 
     protected override string? SanitizeStreamMessage(string? message) =>
-        message is null ? null : CopilotCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: 8_000);
+        message is null ? null : CopilotCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: CliOutcome.MaxStreamLength);
 
     protected override void OnCapture(
         Guid executionId,

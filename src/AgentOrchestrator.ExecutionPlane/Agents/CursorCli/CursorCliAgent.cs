@@ -87,10 +87,10 @@ public sealed class CursorCliAgent : CliAgentBase<CursorCliOptions, CursorCliOut
     /// Error text is capped at 400 characters; stream messages below allow 8000.
     /// </summary>
     protected override string SanitizeErrorMessage(string message) =>
-        CursorCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: 400);
+        CursorCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: CliOutcome.MaxErrorLength);
 
     protected override string SanitizeStreamMessage(string message) =>
-        CursorCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: 8000);
+        CursorCliOutcomeMapper.SanitizeDiagnostic(message, maxLength: CliOutcome.MaxStreamLength);
 
     protected override void OnCapture(
         Guid executionId,
