@@ -96,10 +96,10 @@ public sealed class ClaudeApiAgent : IAgent
                         var backend = new ClaudeMessagesModelBackend(_httpClient, apiKey, model);
                         var tools = new IWorkspaceTool[]
                         {
-                            new ReadFileTool(262144),
+                            new ReadFileTool(ReadFileTool.DefaultMaxReadBytes),
                             new WriteFileTool(),
-                            new EditFileTool(262144),
-                            new BashExecTool(_processExecutor, 65536),
+                            new EditFileTool(EditFileTool.DefaultMaxFileBytes),
+                            new BashExecTool(_processExecutor, BashExecTool.DefaultMaxOutputChars),
                         };
                         var harness = new ToolLoopHarness(backend, tools);
 
