@@ -30,7 +30,7 @@ public sealed class ClaudeApiAgent : IAgent
         _options = options ?? new ClaudeApiOptions();
     }
 
-    public string AgentKey => "claude-api";
+    public string AgentKey => AgentDefinitions.ClaudeApi;
 
     public async Task<AgentResult> ExecuteAsync(
         AgentExecutionContext context,

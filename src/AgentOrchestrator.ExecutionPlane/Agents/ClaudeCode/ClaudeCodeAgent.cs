@@ -17,7 +17,7 @@ public sealed class ClaudeCodeAgent
     /// <summary>Optional test/diagnostics hook: last bounded capture keyed by execution id.</summary>
     public ConcurrentDictionary<Guid, ClaudeCodeExecutionDiagnostics> Captures { get; } = new();
 
-    public override string AgentKey => "claude-code";
+    public override string AgentKey => AgentDefinitions.ClaudeCode;
 
     protected override string DisplayName => "Claude Code";
 
