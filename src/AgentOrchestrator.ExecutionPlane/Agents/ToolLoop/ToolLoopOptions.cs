@@ -3,7 +3,7 @@ namespace AgentOrchestrator.ExecutionPlane.Agents.ToolLoop;
 using AgentOrchestrator.ExecutionPlane.Agents.ToolLoop.Tools;
 
 /// <summary>
-/// Configures one <see cref="ToolLoop.RunAsync"/> execution.
+/// Configures one <see cref="ToolLoopHarness.RunAsync"/> execution.
 /// </summary>
 public sealed class ToolLoopOptions
 {

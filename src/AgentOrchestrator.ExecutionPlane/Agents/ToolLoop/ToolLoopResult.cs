@@ -1,7 +1,7 @@
 namespace AgentOrchestrator.ExecutionPlane.Agents.ToolLoop;
 
 /// <summary>
-/// The outcome of a single <see cref="ToolLoop.RunAsync"/> execution.
+/// The outcome of a single <see cref="ToolLoopHarness.RunAsync"/> execution.
 /// </summary>
 public sealed record ToolLoopResult
 {
