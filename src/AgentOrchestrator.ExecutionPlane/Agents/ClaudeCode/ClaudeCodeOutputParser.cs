@@ -316,20 +316,20 @@ public sealed class ClaudeCodeOutputParser : ICliStreamParser<ClaudeCodeStreamEv
             {
                 if (error.ValueKind != JsonValueKind.String)
                     continue;
-                var s = error.GetString();
+                var message = error.GetString();
                 // Non-string and blank entries are dropped, so Errors holds only text that can be
                 // shown.
-                if (!string.IsNullOrWhiteSpace(s))
-                    errors.Add(s);
+                if (!string.IsNullOrWhiteSpace(message))
+                    errors.Add(message);
             }
         }
 
         double? cost = null;
         if (root.TryGetProperty("total_cost_usd", out var costEl) &&
             costEl.ValueKind == JsonValueKind.Number &&
-            costEl.TryGetDouble(out var d))
+            costEl.TryGetDouble(out var totalCost))
         {
-            cost = d;
+            cost = totalCost;
         }
 
         // Clone detaches these elements from the document, which is disposed when ParseLine

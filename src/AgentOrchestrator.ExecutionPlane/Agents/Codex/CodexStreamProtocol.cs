@@ -316,8 +316,8 @@ public sealed class CodexOutputParser : ICliStreamParser<CodexStreamEvent>
                 var status = GetString(item, "status");
                 // A missing, non-numeric or out-of-Int32 exit code leaves the value null, which
                 // prints as "?".
-                int? exitCode = item.TryGetProperty("exit_code", out var exitElem) && exitElem.ValueKind == JsonValueKind.Number && exitElem.TryGetInt32(out var e)
-                    ? e
+                int? exitCode = item.TryGetProperty("exit_code", out var exitElem) && exitElem.ValueKind == JsonValueKind.Number && exitElem.TryGetInt32(out var parsedExitCode)
+                    ? parsedExitCode
                     : null;
 
                 var progressText = completed
@@ -390,7 +390,7 @@ public sealed class CodexOutputParser : ICliStreamParser<CodexStreamEvent>
     {
         // The usage element is cloned because the JsonDocument is disposed as soon as ParseLine
         // returns.
-        var usage = root.TryGetProperty("usage", out var u) ? u.Clone() : (JsonElement?)null;
+        var usage = root.TryGetProperty("usage", out var usageElement) ? usageElement.Clone() : (JsonElement?)null;
         var result = new CodexTerminalResult
         {
             IsSuccess = true,
