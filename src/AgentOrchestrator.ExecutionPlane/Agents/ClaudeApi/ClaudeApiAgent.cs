@@ -134,7 +134,7 @@ public sealed class ClaudeApiAgent : IAgent
                 new AgentMessageNotification(
                     context.ExecutionId,
                     AgentMessageKind.Assistant,
-                    result.Summary!,
+                    result.Summary,
                     DateTimeOffset.UtcNow),
                 CancellationToken.None).ConfigureAwait(false);
         }

@@ -59,7 +59,7 @@ public sealed class CopilotCliOutputParser : ICliStreamParser<CopilotCliStreamEv
             yield break;
         }
 
-        _lineBuffer.Append(text!);
+        _lineBuffer.Append(text);
         foreach (var ev in DrainCompleteLines(flushRemainder: false))
         {
             yield return ev;

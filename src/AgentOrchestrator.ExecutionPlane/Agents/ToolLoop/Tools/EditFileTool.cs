@@ -68,7 +68,7 @@ public sealed class EditFileTool : IWorkspaceTool
 
         if (!workspace.TryResolvePath(path, out var fullPath, out var error))
         {
-            return ToolExecutionResult.Failed(error!);
+            return ToolExecutionResult.Failed(error);
         }
 
         string content;

@@ -36,7 +36,7 @@ public sealed class ReadFileTool : IWorkspaceTool
 
         if (!workspace.TryResolvePath(path, out var fullPath, out var error))
         {
-            return ToolExecutionResult.Failed(error!);
+            return ToolExecutionResult.Failed(error);
         }
 
         // Run outside the try below, so an exception from File.Exists itself is not turned into a

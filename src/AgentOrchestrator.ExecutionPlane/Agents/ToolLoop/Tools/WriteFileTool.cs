@@ -37,7 +37,7 @@ public sealed class WriteFileTool : IWorkspaceTool
 
         if (!workspace.TryResolvePath(path, out var fullPath, out var error))
         {
-            return Task.FromResult(ToolExecutionResult.Failed(error!));
+            return Task.FromResult(ToolExecutionResult.Failed(error));
         }
 
         try
