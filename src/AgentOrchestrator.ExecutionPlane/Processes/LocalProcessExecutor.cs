@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Text;
 
 /// <summary>
-/// Local process backend for the ExecutionPlane slice. Starts the process directly via
+/// Local process backend of the Execution Plane. Starts the process directly via
 /// <see cref="P:System.Diagnostics.ProcessStartInfo.ArgumentList" /> (never
 /// <see cref="P:System.Diagnostics.ProcessStartInfo.Arguments" />), redirects standard input,
 /// output and error, and supports caller-token plus internal-timeout cancellation.
