@@ -17,8 +17,8 @@ namespace AgentOrchestrator.LocalAgent;
 /// organization, clear its identity and hand it that organization's key.
 ///
 /// <para>Setup (the packaged <c>setup</c> command) writes these values to a per-user
-/// config file (<c>%APPDATA%\AgentOrchestrator\local-agent.json</c> or
-/// <c>~/.config/agentorchestrator/local-agent.json</c>) that every entry point reads, so the
+/// config file (<c>%APPDATA%\ao-local-agent\config.json</c> or
+/// <c>~/.config/ao-local-agent/config.json</c>) that every entry point reads, so the
 /// scheduled task, the background agent, Explorer, and the tray all see the same settings
 /// with no environment variables. Precedence, highest first: command-line arguments,
 /// explicit environment variables (<c>LocalAgent__ControlPlaneBaseUrl</c>,
@@ -209,7 +209,7 @@ public sealed class LocalAgentOptions
     }
 }
 
-/// <summary>Validates agent options at host startup (see <c>RequireOptionsValidation</c>).</summary>
+/// <summary>Validates agent options at host startup (see <c>ValidateOnStart</c> in <c>DependencyInjection</c>).</summary>
 internal sealed class LocalAgentOptionsValidator : IValidateOptions<LocalAgentOptions>
 {
     /// <summary>

@@ -4,7 +4,7 @@ namespace AgentOrchestrator.LocalAgent;
 
 /// <summary>
 /// The per-user secrets file: named environment-variable secrets for this machine's own
-/// remote workspaces -- a separate file from <c>local-agent.json</c> deliberately, so
+/// remote workspaces -- a separate file from <c>config.json</c> deliberately, so
 /// setup's wholesale rewrite of that file can never erase the secrets written here.
 /// </summary>
 /// <remarks>
