@@ -66,7 +66,7 @@ public static class WorkflowStepVisitMaterializer
     /// Pure; does not mutate.
     /// </summary>
     public static bool HasRootTreeVisitBudget(WorkflowRun root, int newVisitCount)
-        => root.RootTreeVisitCount + newVisitCount <= 1000;
+        => root.RootTreeVisitCount + newVisitCount <= WorkflowRevision.MaxRootTreeVisits;
 
     /// <summary>
     /// The charging twin of <see cref="HasRootTreeVisitBudget"/>: charges
