@@ -32,7 +32,7 @@ public static class DependencyInjection
         services.AddScoped<IEmailSender, NullEmailSender>();
         services.AddScoped<IPlatformRootService, NullPlatformRootService>();
         services.AddScoped<IOwnerInvitationClient, NullOwnerInvitationClient>();
-        BindIfConfigured(services.AddOptions<RootUserOptions>(), configuration, "Identity");
+        BindIfConfigured(services.AddOptions<RootUserOptions>(), configuration, RootUserOptions.SectionName);
         services.AddScoped<IOrganizationInvitationService, NullOrganizationInvitationService>();
         services.AddScoped<ITaskManagementStore, NullTaskManagementStore>();
         services.AddScoped<IWorkflowStore, NullWorkflowStore>();
@@ -58,7 +58,7 @@ public static class DependencyInjection
         services.AddScoped<ExecutionUsageContext>();
         services.AddScoped<ExecutionProviderSessionContext>();
 
-        BindIfConfigured(services.AddOptions<ModelPricingOptions>(), configuration, "ModelPricing");
+        BindIfConfigured(services.AddOptions<ModelPricingOptions>(), configuration, ModelPricingOptions.SectionName);
         services.AddSingleton<IModelPriceCatalog, ConfiguredModelPriceCatalog>();
 
         BindIfConfigured(
@@ -70,7 +70,7 @@ public static class DependencyInjection
         BindIfConfigured(
             services.AddOptions<RoutingPolicyOptions>(),
             configuration,
-            "ResourceAllocation:Routing");
+            RoutingPolicyOptions.SectionName);
         // Singletons must not take scoped services such as the stores above; with scope validation
         // on, resolving one that does throws.
         services.AddSingleton<IResourceRoutingPolicy, AccessModeWeightedRoutingPolicy>();
@@ -79,7 +79,7 @@ public static class DependencyInjection
         services.AddScoped<IResourceAllocationRecoveryService, ResourceAllocationRecoveryService>();
 
         BindIfConfigured(services.AddOptions<ExecutionTimeoutOptions>(), configuration, "ExecutionTimeout");
-        BindIfConfigured(services.AddOptions<RetryPolicyOptions>(), configuration, "ExecutionRetry");
+        BindIfConfigured(services.AddOptions<RetryPolicyOptions>(), configuration, RetryPolicyOptions.SectionName);
 
         return services;
     }
