@@ -162,7 +162,7 @@ public static class DependencyInjection
                 && !providerSection.Key.Equals("CursorIndividual", StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException(
-                    $"'{"ProviderCompliance"}:{providerSection.Key}' is not a recognized provider " +
+                    $"'ProviderCompliance:{providerSection.Key}' is not a recognized provider " +
                     "override. Only 'Codex' and 'CursorIndividual' exist (ADR-066 §5) — claude-code has no " +
                     "override anywhere by design, and an unrecognized key is refused at startup rather than " +
                     "silently ignored.");
@@ -173,7 +173,7 @@ public static class DependencyInjection
                 if (!setting.Key.Equals("Override", StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException(
-                        $"'{"ProviderCompliance"}:{providerSection.Key}:{setting.Key}' is not a " +
+                        $"'ProviderCompliance:{providerSection.Key}:{setting.Key}' is not a " +
                         "recognized setting — the only one is 'Override' (ADR-066 §5). Refused at startup so a typo " +
                         "cannot leave an operator believing they attested to a risk while the restriction quietly " +
                         "stayed in force.");
