@@ -55,9 +55,9 @@ public interface IProjectRepositoryManagementStore
     /// Returns only the requested repositories that are linked to the project; ids that are not
     /// linked are left out.
     /// </summary>
-    Task<System.Collections.Generic.IReadOnlyList<Domain.Repositories.Repository>> GetProjectRepositoriesAsync(
+    Task<IReadOnlyList<Repository>> GetProjectRepositoriesAsync(
         Guid projectId,
-        System.Collections.Generic.IReadOnlyCollection<Guid> repositoryIds,
+        IReadOnlyCollection<Guid> repositoryIds,
         CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using AgentOrchestrator.Domain.Agents;
 using AgentOrchestrator.Domain.Common;
 
@@ -11,13 +12,13 @@ namespace AgentOrchestrator.Application.Abstractions;
 public sealed class InMemoryCredentialResolver : ICredentialResolver
 {
     private readonly IExecutionCoordinationCatalog? _catalog;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, StoredEntry> _byResourceId = new();
+    private readonly ConcurrentDictionary<Guid, StoredEntry> _byResourceId = new();
     /// <summary>
     /// Reference ids match case-sensitively; RegisterReference trims keys but lookups in
     /// ResolveViaCatalogAsync use the resource's value untrimmed, so surrounding whitespace there
     /// causes a miss.
     /// </summary>
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, StoredEntry> _byReferenceId = new(comparer: StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, StoredEntry> _byReferenceId = new(comparer: StringComparer.Ordinal);
 
     /// <summary>
     /// Creates a resolver. When <paramref name="catalog"/> is supplied, lookups also consult
