@@ -6,7 +6,7 @@ namespace AgentOrchestrator.Application.Abstractions;
 /// Resolves a model identifier to a published provider price when one is configured.
 /// <para>
 /// Implementations are best-effort and offline-only: the catalog is static configuration supplied through
-/// <see cref="AgentOrchestrator.Application.ModelPricingOptions"/>; it does not call provider APIs and never blocks
+/// <see cref="ModelPricingOptions"/>; it does not call provider APIs and never blocks
 /// execution when no price is configured.
 /// </para>
 /// </summary>
